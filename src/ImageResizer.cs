@@ -1,0 +1,95 @@
+using UnityEngine;
+using VacuumShaders.TextureAdjustments;
+
+namespace Ivy
+{
+	public class ImageResizer
+	{
+		/// <summary>
+		/// The image is scaled by a single percent, so the aspect ratio is kept. When fill is set
+		/// the scaled image covers width by height and is then cropped; otherwise it fits inside.
+		/// </summary>
+		public static Texture2D Resize(Texture tex, int width, int height, bool fill = false)
+		{
+			Texture2D result = null;
+			var w = (float)tex.width / (float)tex.height;
+			var c = (float)width / (float)height;
+
+			var resizeAdj = new Adjust_Resize(true);
+			var percent = 100f;
+
+			if (fill)
+			{
+				// Both shapes are landscape or both are portrait. Example: a 200x100 source into
+				// 100x100 gives c=1 < w=2, so the scale is the height ratio, 100%, and a fill
+				// crops the width to 100.
+				if ((w < 1 && c < 1) || (w >= 1 && c >= 1))
+				{
+					if (c >= w)
+						percent = (float)width / (float)tex.width * 100f;
+					else
+						percent = (float)height / (float)tex.height * 100f;
+				}
+				else
+				{
+					if (c < w)
+						percent = (float)height / (float)tex.height * 100f;
+					else
+						percent = (float)width / (float)tex.width * 100f;
+				}
+			}
+			else
+			{
+				if ((w < 1 && c < 1) || (w >= 1 && c >= 1))
+				{
+					if (c >= w)
+						percent = (float)width / (float)tex.width * 100f;
+					else
+						percent = (float)height / (float)tex.height * 100f;
+				}
+				else
+				{
+					if (c < w)
+						percent = (float)width / (float)tex.width * 100f;
+					else
+						percent = (float)height / (float)tex.height * 100f;
+				}
+			}
+
+			resizeAdj.resizeType = Adjust_Resize.RESIZE_TYPE.percent;
+			resizeAdj.percent = percent;
+
+			TextureAdjustments.RenderAll(tex, ref result, new AdjustmentBase[] { resizeAdj });
+
+			if (fill)
+			{
+				var startX = 0;
+				var startY = 0;
+				// The crop box is clamped to the result so that rounding cannot make GetPixels
+				// read past the edge.
+				width = Mathf.Min(width, result.width);
+				height = Mathf.Min(height, result.height);
+
+				if (result.width > width)
+				{
+					var cropped2 = new Texture2D(width, height, TextureFormat.ARGB32, false);
+					// The crop is centred: half the surplus is dropped from each side.
+					startX = (int)((result.width - width) * 0.5f);
+					cropped2.SetPixels(0, 0, width, height, result.GetPixels(startX, 0, width, height));
+					cropped2.Apply();
+					return cropped2;
+				}
+				else if (result.height > height)
+				{
+					var cropped2 = new Texture2D(width, height, TextureFormat.ARGB32, false);
+					startY = (int)((result.height - height) * 0.5f);
+					cropped2.SetPixels(0, 0, width, height, result.GetPixels(0, startY, width, height));
+					cropped2.Apply();
+					return cropped2;
+				}
+			}
+
+			return result;
+		}
+	}
+}

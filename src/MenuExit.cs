@@ -1,0 +1,22 @@
+using System;
+using UnityEngine;
+
+namespace Ivy
+{
+    public class MenuExit : Menu
+    {
+        public void OnAction()
+        {
+            // 0f passes no auto-hide time; the app quits only on Yes.
+            Veil.ShowMessage("Do you really want to exit?", 0f, Veil.MessageBoxButtons.YesNo, (Action<bool>)((bool confirm) =>
+            {
+                if (confirm)
+                {
+                    Application.Quit();
+                }
+
+            }));
+        }
+
+    }
+}
