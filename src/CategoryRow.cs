@@ -395,7 +395,7 @@ namespace Ivy
 						// assigned id.
 						subscriptionScreen.LogOperator(OperatorLogInfo.Action.ChangeRecord, "category_" + category.id);
 
-						DB.current.SetRecord(category);
+						DB.current.SetRecord<Category>(category);
 						((CloudDB)DB.current).FixLinks();	// refresh data links
 						// From here on the row shows the saved clone as its record.
 						record = category;

@@ -138,7 +138,7 @@ namespace Ivy
 				var extensions = new[] {
 					new ExtensionFilter("CSV Files", "csv")
 				};
-				string path = StandaloneFileBrowser.OpenFolderPanel("Select folder", "", false);
+				var paths = StandaloneFileBrowser.OpenFolderPanel("Select folder", "", false);
 			}
 			catch { }
 

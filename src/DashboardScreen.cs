@@ -93,12 +93,12 @@ namespace Ivy
         }
 
         /// <summary>
-        /// Non-admins can only open menus that need no role, or whose role matches their own.
+        /// Non-managers can only open menus that need no role, or whose role matches their own.
         /// Anything else returns silently and changes nothing.
         /// </summary>
         public void ShowMenuScreen(Menu menu)
         {
-            if (Cloud.op.role != Operator.Role.Admin && menu.requiresRole && menu.role != Cloud.op.role)
+            if (Cloud.op.role != Operator.Role.Manager && menu.requiresRole && menu.role != Cloud.op.role)
                 return;
 
             // Walks up from the target screen through every enclosing Screen. Each one is shown

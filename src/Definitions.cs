@@ -546,10 +546,11 @@ namespace Ivy {
     }
 
     [Serializable]
-    public class Subscriber
+    public class Subscriber : DBRecord
     {
         public string eik = "";
         public string name = "";
+        public string email = "";
         public string city = "";
         public string addrs = "";
         public string tel = "";

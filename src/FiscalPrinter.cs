@@ -372,7 +372,7 @@ namespace Ivy {
                             sale.data[i].soldItem = DB.current.GetRecord<Item>(sale.data[i].item);
                         }
                     }
-                    decimal total = sale.Total;
+                    decimal total = (decimal)sale.Total;
 
                     SalesLog.Add(sale);
                 }

@@ -643,7 +643,7 @@ namespace Ivy
 					}
 					else
 					{
-						DB.current.SetRecord(item);
+						DB.current.SetRecord<Item>(item);
 						record = item;
 
 						Veil.Hide();

@@ -72,7 +72,7 @@ namespace Ivy
                 inputToggleScreenSaver.toggle.isOn = settings.GetBool("screensaverEnabled", false);
 
                 // Only a logged-in manager sees the audit key.
-                if (Cloud.op == null || Cloud.op.role != Operator.OperatorRole.Manager)
+                if (Cloud.op == null || Cloud.op.role != Operator.Role.Manager)
                 {
                     labelAuditKey.gameObject.SetActive(false);
                     labelAuditKey.text = "";

@@ -308,7 +308,7 @@ namespace Ivy
 
             // Plain transaction view with no item, operator or document filter keeps every
             // finished sale unchanged.
-            if (filterType == StatsFilterScreen.StatsFilterType.Transactions && filterItem == null && filterOperator == null && string.IsNullOrEmpty(filterDocNo))
+            if (filterType == StatsFilterScreen.StatsFilterType.Sales && filterItem == null && filterOperator == null && string.IsNullOrEmpty(filterDocNo))
                 return row;
 
             if (filterOperator != null && !sale.op.ToString().Equals(filterOperator.id))

@@ -1,0 +1,15 @@
+// PLACEHOLDER
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.UI;
+using TMPro;
+
+namespace Ivy
+{
+    public static class Archive
+    {
+        public static string Decompress(string data) { return data; }
+    }
+}

@@ -1,0 +1,15 @@
+// PLACEHOLDER
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.UI;
+using TMPro;
+
+namespace Ivy
+{
+    public class FieldStatus
+    {
+        public bool Success;
+    }
+}
