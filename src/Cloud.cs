@@ -77,7 +77,7 @@ namespace Ivy {
     public class CloudRequest {
         public string cmd = "";
         public string token = "";
-        public byte[] data;//attached file
+        [NonSerialized] public byte[] data;//attached file
     }
 
     [Serializable]

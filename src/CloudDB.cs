@@ -30,7 +30,7 @@ namespace Ivy {
                         DBLoadResponse lrsp = null;
                         if (success) lrsp = JsonUtility.FromJson<DBLoadResponse>(result);
                        
-                        if (lrsp != null)
+                        if (lrsp != null && lrsp.success)
                         {
                             // The current VAT groups are kept aside so that a cloud payload cannot
                             // replace groups already known on the device.

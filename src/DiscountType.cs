@@ -1,12 +1,8 @@
-// PLACEHOLDER
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Events;
-using UnityEngine.UI;
-using TMPro;
-
 namespace Ivy
 {
-    public enum DiscountType { Percent, Amount }
+    public enum DiscountType
+    {
+        Percent,
+        Amount
+    }
 }

@@ -1,15 +1,15 @@
-// PLACEHOLDER
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Events;
-using UnityEngine.UI;
-using TMPro;
-
 namespace Ivy
 {
+    /// <summary>
+    /// The result of a field's validation.
+    /// </summary>
     public class FieldStatus
     {
         public bool Success;
+
+        public FieldStatus(bool success)
+        {
+            Success = success;
+        }
     }
 }

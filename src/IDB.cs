@@ -1,13 +1,8 @@
-// PLACEHOLDER
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Events;
-using UnityEngine.UI;
-using TMPro;
-
 namespace Ivy
 {
+    /// <summary>
+    /// A database of records (DB).
+    /// </summary>
     public interface IDB
     {
     }

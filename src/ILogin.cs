@@ -1,14 +1,12 @@
-// PLACEHOLDER
 using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Events;
-using UnityEngine.UI;
-using TMPro;
 
 namespace Ivy
 {
+    /// <summary>
+    /// Logs an account in (LoginMobile).
+    /// </summary>
     public interface ILogin
     {
+        void Login(LoginRequest loginRequest, Action<LoginResponse> onComplete);
     }
 }

@@ -36,8 +36,8 @@ namespace Ivy
 				var data = File.ReadAllText(path);
 				if (decrypt)
 				{
-					// Without an explicit key or an account, the key is passed to Decrypt as null.
-					if (string.IsNullOrEmpty(key) && !string.IsNullOrEmpty(Cloud.account))
+					// Without an explicit key or an account, and for settings.json, the key is passed to Decrypt as null.
+					if (string.IsNullOrEmpty(key) && !string.IsNullOrEmpty(Cloud.account) && !filename.EndsWith("settings.json"))
 						key = GetKey();
 
 					data = Security.Decrypt(data, key);
@@ -73,8 +73,8 @@ namespace Ivy
 			if (encrypt)
 			{
 				// Uses the same key rule as LoadJson, so a file can only be read back with the
-				// account that saved it.
-				if (string.IsNullOrEmpty(key) && !string.IsNullOrEmpty(Cloud.account))
+				// account that saved it; settings.json is readable before login.
+				if (string.IsNullOrEmpty(key) && !string.IsNullOrEmpty(Cloud.account) && !filename.EndsWith("settings.json"))
 					key = GetKey();
 
 				dta = Security.Encrypt(dta, key);

@@ -1,13 +1,11 @@
-// PLACEHOLDER
 using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Events;
-using UnityEngine.UI;
-using TMPro;
 
 namespace Ivy
 {
+    /// <summary>
+    /// Marks a scene object's class as the one instance ManagerMobile hands out, and the public fields
+    /// that ManagerMobile fills with it (ManagerMobile.InitSingletons).
+    /// </summary>
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Field, Inherited = true)]
     public class SingletonAttribute : Attribute
     {

@@ -1,11 +1,4 @@
-// Stand-in (compile surface, to be filled)
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.UI;
+// Stand-in for the Google Mobile Ads plugin (pre-v8 API): inert, ads are not rebuilt and no code creates the ad views
 namespace GoogleMobileAds.Api
 {
     public class BannerView
@@ -20,7 +13,7 @@ namespace GoogleMobileAds.Api
     {
         public class Builder
         {
-            public AdRequest Build() { throw null; }
+            public AdRequest Build() { return new AdRequest(); }
         }
     }
     public class AdFailedToLoadEventArgs : System.EventArgs { }

@@ -1,17 +1,25 @@
-// Stand-in (compile surface, to be filled)
+// Stand-in for LeanTween (Dented Pixel asset): a tween jumps to its end value at once; its completion runs on the next frame
 using System;
-using System.Collections;
-using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.UI;
 public class LeanTween
 {
-    public static LTDescr size(UnityEngine.RectTransform rectTrans, UnityEngine.Vector2 to, float time) { throw null; }
-    public static LTDescr scale(UnityEngine.RectTransform rectTrans, UnityEngine.Vector3 to, float time) { throw null; }
+    public static LTDescr size(RectTransform rectTrans, Vector2 to, float time)
+    {
+        rectTrans.sizeDelta = to;
+        return new LTDescr();
+    }
+    public static LTDescr scale(RectTransform rectTrans, Vector3 to, float time)
+    {
+        rectTrans.localScale = to;
+        return new LTDescr();
+    }
 }
+
 public class LTDescr
 {
-    public LTDescr setOnComplete(System.Action onComplete) { throw null; }
+    public LTDescr setOnComplete(Action onComplete)
+    {
+        Player.Post(onComplete);
+        return this;
+    }
 }

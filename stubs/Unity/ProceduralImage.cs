@@ -1,11 +1,4 @@
-// Stand-in (compile surface, to be filled)
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.UI;
+// Stand-in for the Procedural UI Image asset: ProceduralImage is an Image (its ModifierID attribute is in src).
 namespace UnityEngine.UI.ProceduralImage
 {
     public class ProceduralImage : Image { }

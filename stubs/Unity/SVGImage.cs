@@ -1,9 +1,2 @@
-// Stand-in (compile surface, to be filled)
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.UI;
+// Stand-in for Unity Vector Graphics' SVGImage (older preview API, global namespace): a plain UI graphic.
 public class SVGImage : UnityEngine.UI.MaskableGraphic { }
