@@ -11,6 +11,7 @@ using UnityEngine;
 using UnityEngine.UI;
 
 namespace Ivy {
+    [Singleton]
     public class ManagerMobile : MonoBehaviour {
         #region Editor data
         public GameObject ui = null;

@@ -1,7 +1,6 @@
 // Stand-in for UnityEngine's device and engine services: Input, Screen, SleepTimeout, SystemInfo, RemoteSettings, WWWForm, Camera, LineRenderer, CanvasGroup
 using System;
 using System.Collections.Generic;
-using System.Security.Cryptography;
 using System.Text;
 namespace UnityEngine
 {
@@ -54,10 +53,11 @@ namespace UnityEngine
 
     public sealed class SystemInfo
     {
-        // Stable for a machine: SHA-1 of its name, in hex (the form Unity gives on desktops).
+        // The stand-in player has no hardware id, so the app makes its own and keeps it in its data
+        // folder; two data folders are two devices.
         public static string deviceUniqueIdentifier
         {
-            get { return Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(Environment.MachineName))).ToLowerInvariant(); }
+            get { return ""; }
         }
     }
 

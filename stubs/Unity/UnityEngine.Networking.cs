@@ -11,6 +11,9 @@ namespace UnityEngine.Networking
     {
         static readonly HttpClient client = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
 
+        // Requests sent and not yet completed on the loop; Player.RunUntil keeps to real time while any is.
+        internal static int inFlight;
+
         readonly string url;
         readonly WWWForm form;
         readonly CancellationTokenSource abort = new CancellationTokenSource();
@@ -40,6 +43,7 @@ namespace UnityEngine.Networking
         {
             var operation = new UnityWebRequestAsyncOperation();
             int seconds = timeout;
+            Interlocked.Increment(ref inFlight);
             Task.Run(async () =>
             {
                 string failure = null;
@@ -66,6 +70,7 @@ namespace UnityEngine.Networking
                     error = failure;
                     if (downloadHandler != null) downloadHandler.data = body;
                     operation.isDone = true;
+                    Interlocked.Decrement(ref inFlight);
                 });
             });
             return operation;

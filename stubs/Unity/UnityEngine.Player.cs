@@ -75,7 +75,8 @@ namespace UnityEngine
 
         /// <summary>
         /// Frames of 1/30 s of simulated time until condition() holds (true) or the simulated seconds
-        /// pass (false). A frame that did no work sleeps 1 ms so answers from other threads can arrive.
+        /// pass (false). A frame that did no work sleeps 1 ms so answers from other threads can arrive;
+        /// while a web request is in flight each frame takes its real time, so request timeouts hold.
         /// </summary>
         public static bool RunUntil(Func<bool> condition, float seconds)
         {
@@ -86,7 +87,12 @@ namespace UnityEngine
                 {
                     return true;
                 }
-                if (!RunFrame(RunUntilStep))
+                bool worked = RunFrame(RunUntilStep);
+                if (Networking.UnityWebRequest.inFlight > 0)
+                {
+                    Thread.Sleep((int)(RunUntilStep * 1000));
+                }
+                else if (!worked)
                 {
                     Thread.Sleep(1);
                 }

@@ -5,8 +5,6 @@ using Ivy;
 using UnityEngine;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Ivy.Tests
 {
     // The record store as the app uses it: CloudDB is DB.current, records go through SetRecord,

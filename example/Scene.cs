@@ -1,0 +1,397 @@
+// The start's scene: builds the app's object graph as the Unity scene would, and reads and drives it
+// by hierarchy path for the start's commands. The tests build the app with the same code.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Object = UnityEngine.Object;
+
+namespace Ivy
+{
+    public static class Scene
+    {
+        // The non-UI singletons, on the manager's own object.
+        static readonly Type[] services =
+        {
+            typeof(Web), typeof(SettingsMobile), typeof(DeviceManager), typeof(LoginMobile), typeof(SignUp),
+            typeof(SyncLogs), typeof(BluetoothManager), typeof(FiscalMobile), typeof(FiscalPrinterSync),
+            typeof(FiscalPrinterInfo), typeof(CSVManager), typeof(WebGL)
+        };
+
+        // Every screen under one Screens parent; a screen whose parent is named sits inside it.
+        static readonly (Type screen, Type parent)[] screens =
+        {
+            (typeof(LicenseScreen), null), (typeof(LoginScreen), null), (typeof(SignUpScreen), null),
+            (typeof(OperatorLoginScreen), null), (typeof(DashboardScreen), null), (typeof(RegisterScreen), null),
+            (typeof(SalesScreen), typeof(RegisterScreen)), (typeof(PaymentScreen), null),
+            (typeof(LibraryScreen), null), (typeof(CategoryScreen), typeof(LibraryScreen)),
+            (typeof(ItemScreen), typeof(LibraryScreen)), (typeof(OperatorScreen), typeof(LibraryScreen)),
+            (typeof(SubscriberScreen), typeof(LibraryScreen)), (typeof(WorkplacesScreen), typeof(LibraryScreen)),
+            (typeof(GalleryScreen), null), (typeof(StatsScreen), null), (typeof(StatsFilterScreen), null),
+            (typeof(GraphScreen), null), (typeof(ReverseSaleScreen), null), (typeof(OperatorStatsScreen), null),
+            (typeof(FiscalPrinterScreen), null), (typeof(FiscalReportsScreen), null), (typeof(SettingsScreen), null),
+            (typeof(SubscriptionScreen), null)
+        };
+
+        // Row templates of the lists, by "Owner.field".
+        static readonly Dictionary<string, Type> rows = new Dictionary<string, Type>
+        {
+            { "CategoryScreen.list", typeof(CategoryRow) }, { "ItemScreen.list", typeof(ItemRow) },
+            { "OperatorScreen.list", typeof(OperatorRow) }, { "SubscriberScreen.list", typeof(SubscriberRow) },
+            { "WorkplacesScreen.list", typeof(WorkplaceRow) }, { "GalleryScreen.list", typeof(GalleryItemRow) },
+            { "FiscalPrinterScreen.listDevices", typeof(FiscalDeviceRow) }, { "RegisterScreen.list", typeof(RegisterItemRow) },
+            { "SalesScreen.salesList", typeof(SaleRow) }, { "StatsFilterScreen.itemsList", typeof(FilterItemRow) }
+        };
+
+        // Sizes of the arrays of UI parts, by "Owner.field".
+        static readonly Dictionary<string, int> arrays = new Dictionary<string, int>
+        {
+            { "DashboardScreen.titles", 4 }, { "DashboardScreen.texts", 4 }, { "GraphScreen.textX", 5 },
+            { "GraphScreen.textY", 3 }, { "Numpad.labelsArray", 3 }
+        };
+
+        // Parts that start hidden, and references the scene leaves empty.
+        static readonly HashSet<string> hidden = new HashSet<string>
+        {
+            "LoginScreen.panelAudit", "ScreenSaver.screen", "RecordRow.savePanel", "MainMenu.panel"
+        };
+        static readonly HashSet<string> empty = new HashSet<string>
+        {
+            "MainMenu.currentMenu", "MenuButton.menu", "Menu.screen", "FieldValidation.matchField", "FieldValidation.errorText"
+        };
+
+        // The menu tree: name, screen, action component, and who sees it.
+        static readonly (string name, Type screen, Type action, string parent, Menu.AccountType account, Operator.Role? role, bool audit)[] menus =
+        {
+            ("Dashboard", typeof(DashboardScreen), null, null, Menu.AccountType.All, null, false),
+            ("Register", typeof(RegisterScreen), null, null, Menu.AccountType.Normal, null, false),
+            ("Library", null, null, null, Menu.AccountType.All, null, true),
+            ("Categories", typeof(CategoryScreen), null, "Library", Menu.AccountType.All, null, true),
+            ("Items", typeof(ItemScreen), null, "Library", Menu.AccountType.All, null, true),
+            ("Operators", typeof(OperatorScreen), null, "Library", Menu.AccountType.All, Operator.Role.Manager, true),
+            ("Subscribers", typeof(SubscriberScreen), null, "Library", Menu.AccountType.Dealer, null, false),
+            ("Workplaces", typeof(WorkplacesScreen), null, "Library", Menu.AccountType.All, Operator.Role.Manager, false),
+            ("Statistics", null, null, null, Menu.AccountType.All, null, true),
+            ("Sales", typeof(StatsScreen), null, "Statistics", Menu.AccountType.All, null, true),
+            ("Operator log", typeof(OperatorStatsScreen), null, "Statistics", Menu.AccountType.All, Operator.Role.Manager, true),
+            ("Fiscal printer", typeof(FiscalPrinterScreen), null, null, Menu.AccountType.Normal, null, false),
+            ("Fiscal reports", typeof(FiscalReportsScreen), null, null, Menu.AccountType.Normal, null, true),
+            ("Settings", typeof(SettingsScreen), null, null, Menu.AccountType.All, null, true),
+            ("Subscription", typeof(SubscriptionScreen), null, null, Menu.AccountType.All, null, false),
+            ("Export database", null, typeof(MenuDBExport), null, Menu.AccountType.All, Operator.Role.Manager, true),
+            ("Synchronize", null, typeof(MenuPing), null, Menu.AccountType.All, null, false),
+            ("Logout", null, typeof(MenuLogout), null, Menu.AccountType.All, null, true),
+            ("Exit", null, typeof(MenuExit), null, Menu.AccountType.All, null, true)
+        };
+
+        static Dictionary<Type, Component> singles;
+        static Queue<Component> unwired;
+
+        /// <summary>
+        /// Builds the app inactive, every editor field set; activating the returned root starts it.
+        /// </summary>
+        public static GameObject Build(string region = "bg")
+        {
+            singles = new Dictionary<Type, Component>();
+            unwired = new Queue<Component>();
+            GameObject app = new GameObject("App");
+            app.SetActive(false);
+            ManagerMobile manager = Add<ManagerMobile>(app);
+            manager.region = region;
+            foreach (Type type in services) Add(app, type);
+
+            GameObject ui = Child(app, "UI");
+            manager.ui = ui;
+            Add<CanvasScaler>(ui);
+            Add<GraphicRaycaster>(ui);
+            Add<EventSystem>(Child(app, "EventSystem"));
+            Add<TopBar>(Child(ui, "TopBar", false));
+            MainMenu mainMenu = Add<MainMenu>(Child(ui, "MainMenu"));
+            GameObject screensParent = Child(ui, "Screens");
+            var built = new Dictionary<Type, Screen>();
+            foreach (var (screen, parent) in screens)
+            {
+                GameObject holder = parent == null ? screensParent : built[parent].gameObject;
+                built[screen] = (Screen)Add(Child(holder, screen.Name, false), screen);
+            }
+            BuildMenu(mainMenu, built);
+            Add<Numpad>(Child(singles[typeof(SalesScreen)].gameObject, "Numpad", false));
+            Add<Graph>(Child(singles[typeof(GraphScreen)].gameObject, "Graph"));
+            Add<BarcodeReader>(Child(ui, "BarcodeReader", false));
+            Add<ImageReader>(Child(ui, "ImageReader", false));
+            Add<ScreenSaver>(Child(ui, "ScreenSaver"));
+            Tip tip = Add<Tip>(Child(ui, "Tip", false));
+            tip.ui = ui;
+            Add<TextMeshProUGUI>(Child(tip.gameObject, "Text"));
+            manager.imageAd = Add<Image>(Child(Child(ui, "AdPanel", false), "Image"));
+            Veil veil = Add<Veil>(Child(ui, "Veil"));
+            veil.veil = Child(veil.gameObject, "veil", false);
+            Add<Spinner>(veil.veil);
+            veil.messageBox = Child(veil.gameObject, "messageBox", false);
+            veil.messageText = Add<TextMeshProUGUI>(Child(veil.messageBox, "messageText"));
+            veil.okButton = Child(veil.messageBox, "okButton");
+            veil.yesButton = Child(veil.messageBox, "yesButton");
+            veil.noButton = Child(veil.messageBox, "noButton");
+            veil.cancelButton = Child(veil.messageBox, "cancelButton");
+
+            Drain();
+
+            LicenseScreen license = Get<LicenseScreen>();
+            license.version = 1;
+            license.colors = new[] { Color.red, Color.green };
+            ScrollRect licenseScroll = Add<ScrollRect>(license.gameObject);
+            licenseScroll.onValueChanged.AddListener(license.OnScrollChange);
+            LoginScreen login = Get<LoginScreen>();
+            login.textStatus.enabled = false;
+            login.textStatus.key = "{0}";
+            Validate(login.inputUsername);
+            Validate(login.inputPassword);
+            SignUpScreen signUp = Get<SignUpScreen>();
+            Validate(signUp.inputUsername);
+            Validate(signUp.inputPassword);
+            Validate(signUp.inputPasswordConfirm).matchField = signUp.inputPassword;
+            OperatorLoginScreen operatorLogin = Get<OperatorLoginScreen>();
+            Add<FieldValidationTimeLock>(operatorLogin.pinInput.gameObject).errorText = operatorLogin.errorText;
+            Add<ScreensaverUI>(Get<ScreenSaver>().screen);
+            Add<Button>(veil.okButton).onClick.AddListener(veil.OnOK);
+            Add<Button>(veil.yesButton).onClick.AddListener(veil.OnYes);
+            Add<Button>(veil.noButton).onClick.AddListener(veil.OnNo);
+            Add<Button>(veil.cancelButton).onClick.AddListener(veil.OnCancel);
+            SettingsScreen settings = Get<SettingsScreen>();
+            ResolutionChangeSlider scale = Add<ResolutionChangeSlider>(settings.sliderScreenScale.gameObject);
+            scale.slider = settings.sliderScreenScale;
+            scale.canvasScaler = ui.GetComponent<CanvasScaler>();
+            Drain();
+            return app;
+        }
+
+        public static T Get<T>() where T : Component
+        {
+            return (T)singles[typeof(T)];
+        }
+
+        static void Drain()
+        {
+            while (unwired.Count > 0) Wire(unwired.Dequeue());
+        }
+
+        static FieldValidation Validate(TMP_InputField input)
+        {
+            return Add<FieldValidation>(input.gameObject);
+        }
+
+        static void BuildMenu(MainMenu mainMenu, Dictionary<Type, Screen> built)
+        {
+            GameObject template = Child(Child(mainMenu.gameObject, "buttonsParent"), "Button", false);
+            mainMenu.buttonsParent = template.transform.parent;
+            Add<MenuButton>(template);
+            GameObject menusParent = Child(mainMenu.gameObject, "menusParent");
+            mainMenu.menusParent = menusParent.transform;
+            var made = new Dictionary<string, Menu>();
+            foreach (var m in menus)
+            {
+                GameObject go = Child(m.parent == null ? menusParent : made[m.parent].gameObject, m.name);
+                Menu menu = (Menu)Add(go, m.action ?? typeof(Menu));
+                menu.action = m.action != null;
+                menu.accountType = m.account;
+                menu.requiresRole = m.role != null;
+                menu.role = m.role ?? Operator.Role.Manager;
+                menu.showInAudit = m.audit;
+                made[m.name] = menu;
+            }
+            foreach (var m in menus)
+            {
+                if (m.screen != null) made[m.name].screen = built[m.screen];
+            }
+        }
+
+        // Sets each empty editor field of a component the way the scene does: a child object named
+        // after the field, or the one instance of a singleton type.
+        static void Wire(Component component)
+        {
+            Type type = component.GetType();
+            foreach (FieldInfo field in type.GetFields(BindingFlags.Public | BindingFlags.Instance))
+            {
+                string key = field.DeclaringType.Name + "." + field.Name;
+                string ownKey = type.Name + "." + field.Name;
+                Type fieldType = field.FieldType;
+                if (field.IsDefined(typeof(SingletonAttribute)) || empty.Contains(key) || IsSet(field.GetValue(component)))
+                    continue;
+                if (singles.ContainsKey(fieldType) && fieldType != typeof(Screen))
+                {
+                    field.SetValue(component, singles[fieldType]);
+                }
+                else if (fieldType.IsArray && typeof(Component).IsAssignableFrom(fieldType.GetElementType()))
+                {
+                    int count = arrays.TryGetValue(ownKey, out int n) ? n : 0;
+                    Array parts = Array.CreateInstance(fieldType.GetElementType(), count);
+                    for (int i = 0; i < count; i++)
+                        parts.SetValue(Part(component.gameObject, field.Name + i, fieldType.GetElementType(), key), i);
+                    field.SetValue(component, parts);
+                }
+                else if (fieldType == typeof(List))
+                {
+                    field.SetValue(component, MakeList(component.gameObject, field.Name, rows.TryGetValue(ownKey, out Type row) ? row : null));
+                }
+                else if (fieldType == typeof(GameObject) || fieldType == typeof(Transform) || typeof(Component).IsAssignableFrom(fieldType))
+                {
+                    field.SetValue(component, Part(component.gameObject, field.Name, fieldType, key));
+                }
+            }
+        }
+
+        static bool IsSet(object value)
+        {
+            return value is Object o ? o != null : value != null && !(value is Array a && a.Length == 0);
+        }
+
+        static object Part(GameObject owner, string name, Type type, string key)
+        {
+            GameObject go = Child(owner, name, !hidden.Contains(key));
+            if (type == typeof(GameObject)) return go;
+            if (type == typeof(Transform)) return go.transform;
+            if (type == typeof(TMP_Text)) type = typeof(TextMeshProUGUI);
+            if (key == "RecordRow.editor") Add<ResizeCheck>(go);
+            return Add(go, type);
+        }
+
+        static List MakeList(GameObject owner, string name, Type row)
+        {
+            GameObject go = Child(owner, name);
+            ScrollRect scrollRect = Add<ScrollRect>(go);
+            GameObject content = Child(go, "Content");
+            Add<VerticalLayoutGroup>(content);
+            scrollRect.content = (RectTransform)content.transform;
+            GameObject template = Child(content, "Row", false);
+            Add<Image>(template);
+            Add<CanvasGroup>(template);
+            if (row != null) Add(template, row);
+            List list = Add<List>(go);
+            list.scrollRect = scrollRect;
+            return list;
+        }
+
+        static GameObject Child(GameObject parent, string name, bool active = true)
+        {
+            GameObject go = new GameObject(name);
+            go.SetActive(active);
+            go.transform.SetParent(parent.transform, false);
+            return go;
+        }
+
+        static T Add<T>(GameObject go) where T : Component
+        {
+            return (T)Add(go, typeof(T));
+        }
+
+        static Component Add(GameObject go, Type type)
+        {
+            Component component = go.GetComponent(type) ?? go.AddComponent(type);
+            if (type.IsDefined(typeof(SingletonAttribute), true) && typeof(MonoBehaviour).IsAssignableFrom(type))
+            {
+                for (Type t = type; t != typeof(MonoBehaviour); t = t.BaseType)
+                    if (!singles.ContainsKey(t)) singles[t] = component;
+            }
+            if (component.GetType().Assembly == typeof(ManagerMobile).Assembly)
+                unwired.Enqueue(component);
+            return component;
+        }
+
+        // ---- The start's commands: find, show, set, call ----
+
+        public static GameObject Find(string path)
+        {
+            string[] names = path.Split('/');
+            GameObject found = Resources.FindObjectsOfTypeAll(typeof(GameObject)).Cast<GameObject>()
+                .FirstOrDefault(go => go.transform.parent == null && go.name == names[0]);
+            for (int i = 1; i < names.Length && found != null; i++)
+            {
+                Transform next = null;
+                for (int c = 0; c < found.transform.childCount && next == null; c++)
+                    if (found.transform.GetChild(c).name == names[i]) next = found.transform.GetChild(c);
+                found = next == null ? null : next.gameObject;
+            }
+            if (found == null) throw new ArgumentException("No object at " + path);
+            return found;
+        }
+
+        public static string PathOf(GameObject go)
+        {
+            return go.transform.parent == null ? go.name : PathOf(go.transform.parent.gameObject) + "/" + go.name;
+        }
+
+        /// <summary>
+        /// What a person sees: every active object under the root that shows a text, an input, a
+        /// toggle, a dropdown, a slider or a list, by path.
+        /// </summary>
+        public static string Show(GameObject root)
+        {
+            var text = new StringBuilder();
+            Describe(root, text);
+            return text.ToString();
+        }
+
+        static void Describe(GameObject go, StringBuilder text)
+        {
+            if (!go.activeSelf) return;
+            string value = null;
+            if (go.GetComponent<TMP_InputField>() is TMP_InputField input) value = "[" + input.text + "]";
+            else if (go.GetComponent<TMP_Dropdown>() is TMP_Dropdown dropdown)
+                value = "<" + string.Join("|", dropdown.options.Select((o, i) => i == dropdown.value ? "*" + o.text : o.text)) + ">";
+            else if (go.GetComponent<Toggle>() is Toggle toggle) value = toggle.isOn ? "(x)" : "( )";
+            else if (go.GetComponent<Slider>() is Slider slider) value = "{" + slider.value.ToString(CultureInfo.InvariantCulture) + "}";
+            else if (go.GetComponent<TMP_Text>() is TMP_Text label && !string.IsNullOrEmpty(label.text)) value = "\"" + label.text + "\"";
+            else if (go.GetComponent<Button>() != null) value = "(button)";
+            else if (go.GetComponent<BaseList>() is BaseList list) value = "list of " + list.GetRowCount();
+            else if (go.GetComponent<Screen>() is Screen screen)
+                value = "screen: " + string.Join(" ", screen.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly)
+                    .Where(m => m.Name.StartsWith("On") && m.GetParameters().Length <= 1).Select(m => m.Name).Distinct());
+            if (value != null) text.Append(PathOf(go)).Append(' ').Append(value).Append('\n');
+            for (int i = 0; i < go.transform.childCount; i++)
+                Describe(go.transform.GetChild(i).gameObject, text);
+        }
+
+        /// <summary>
+        /// Types into an input, sets a toggle, dropdown or slider, or scrolls a list, as a person does.
+        /// </summary>
+        public static void Set(GameObject go, string value)
+        {
+            if (go.GetComponent<TMP_InputField>() is TMP_InputField input) input.text = value;
+            else if (go.GetComponent<Toggle>() is Toggle toggle) toggle.isOn = value == "1" || value.ToLower() == "true";
+            else if (go.GetComponent<TMP_Dropdown>() is TMP_Dropdown dropdown) dropdown.value = int.Parse(value);
+            else if (go.GetComponent<Slider>() is Slider slider) slider.value = float.Parse(value, CultureInfo.InvariantCulture);
+            else if (go.GetComponent<ScrollRect>() is ScrollRect scroll) scroll.verticalNormalizedPosition = float.Parse(value, CultureInfo.InvariantCulture);
+            else throw new ArgumentException(PathOf(go) + " takes no value");
+        }
+
+        /// <summary>
+        /// Calls a component's method by name, as a button's onClick does; an argument is converted
+        /// to the parameter's type.
+        /// </summary>
+        public static object Call(GameObject go, string method, string argument = null)
+        {
+            foreach (Component component in go.GetComponents<Component>())
+            {
+                MethodInfo info = component.GetType().GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
+                    .FirstOrDefault(m => m.Name == method && m.GetParameters().Length == (argument == null ? 0 : 1));
+                if (info == null) continue;
+                object[] args = argument == null ? new object[0] : new[] { Convert(argument, info.GetParameters()[0].ParameterType) };
+                return info.Invoke(component, args);
+            }
+            throw new ArgumentException(PathOf(go) + " has no " + method);
+        }
+
+        static object Convert(string value, Type type)
+        {
+            if (type.IsEnum) return Enum.Parse(type, value);
+            if (typeof(Object).IsAssignableFrom(type)) { GameObject go = Find(value); return type == typeof(GameObject) ? go : go.GetComponent(type); }
+            return System.Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
+        }
+    }
+}
