@@ -59,11 +59,11 @@ namespace Ivy
         // Parts that start hidden, and references the scene leaves empty.
         static readonly HashSet<string> hidden = new HashSet<string>
         {
-            "LoginScreen.panelAudit", "ScreenSaver.screen", "RecordRow.savePanel", "MainMenu.panel"
+            "LoginScreen.panelAudit", "ScreenSaver.screen", "RecordRow.savePanel"
         };
         static readonly HashSet<string> empty = new HashSet<string>
         {
-            "MainMenu.currentMenu", "MenuButton.menu", "Menu.screen", "FieldValidation.matchField", "FieldValidation.errorText"
+            "MainMenu.currentMenu", "MainMenu.topBarTitle", "MenuButton.menu", "Menu.screen", "FieldValidation.matchField"
         };
 
         // The menu tree: name, screen, action component, and who sees it.
@@ -142,6 +142,7 @@ namespace Ivy
 
             Drain();
 
+            mainMenu.topBarTitle = Get<TopBar>().title;
             LicenseScreen license = Get<LicenseScreen>();
             license.version = 1;
             license.colors = new[] { Color.red, Color.green };
@@ -188,7 +189,8 @@ namespace Ivy
 
         static void BuildMenu(MainMenu mainMenu, Dictionary<Type, Screen> built)
         {
-            GameObject template = Child(Child(mainMenu.gameObject, "buttonsParent"), "Button", false);
+            mainMenu.panel = Child(mainMenu.gameObject, "panel", false);
+            GameObject template = Child(Child(mainMenu.panel, "buttonsParent"), "Button", false);
             mainMenu.buttonsParent = template.transform.parent;
             Add<MenuButton>(template);
             GameObject menusParent = Child(mainMenu.gameObject, "menusParent");
@@ -258,6 +260,7 @@ namespace Ivy
             if (type == typeof(Transform)) return go.transform;
             if (type == typeof(TMP_Text)) type = typeof(TextMeshProUGUI);
             if (key == "RecordRow.editor") Add<ResizeCheck>(go);
+            if (type == typeof(DictionaryItem)) Add<TextMeshProUGUI>(go);
             return Add(go, type);
         }
 

@@ -391,7 +391,7 @@ namespace Ivy {
             string filename = "daisy_" + Cloud.region + ".jpg";
             string path = Application.persistentDataPath + "/" + filename;
             if (deviceManager.data.ad == 0 || deviceManager.data.ad != lastModified || !File.Exists(path)) {
-                DownloadFile.Start(filename, "ad", (data) => {
+                DownloadFile.Start(filename, "ads", (data) => {
                     deviceManager.data.ad = lastModified;
                     deviceManager.Save();
                     if (data != null && data.Length > 0) {
