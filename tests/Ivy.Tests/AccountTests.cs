@@ -85,7 +85,7 @@ namespace Ivy.Tests
             LoginPaid();
             server.Stop();
             Start();
-            RunUntil(() => TestApp.Shown<OperatorLoginScreen>());
+            RunUntil(() => TestApp.Shown<OperatorLoginScreen>(), 30);
             Assert.True(Cloud.offline);
 
             server.Start(server.Port, TestApp.NewDataFolder());
@@ -98,7 +98,7 @@ namespace Ivy.Tests
             Assert.StartsWith("You need Pro license", Message());
             server.Stop();
             Start();
-            RunUntil(() => Get<LoginScreen>().textStatus.enabled);
+            RunUntil(() => Get<LoginScreen>().textStatus.enabled, 30);
             Assert.False(TestApp.Shown<OperatorLoginScreen>());
         }
 

@@ -59,6 +59,8 @@ namespace Ivy.Tests
         /// <summary>Starts the app on this test's data folder, pointed at the server.</summary>
         protected void Start(string region = "bg")
         {
+            // A restart comes a moment after the last action, as a person's does, so pending saves are written.
+            if (app != null) Wait(1);
             app = TestApp.Start(data, server.Url, region);
             RunUntil(() => TestApp.Shown<LicenseScreen>() || TestApp.Shown<LoginScreen>());
         }
@@ -76,6 +78,8 @@ namespace Ivy.Tests
                 license.OnOkButtonClick();
             }
             RunUntil(() => TestApp.Shown<LoginScreen>());
+            // The login screen fills its fields 0.1 s after it first wakes.
+            Wait(0.2f);
         }
 
         protected void SignUp(string user = User, string password = Password, string confirm = Password)
@@ -98,7 +102,7 @@ namespace Ivy.Tests
             RunUntil(() => Message() != "Connecting...");
         }
 
-        /// <summary>A new paid account logged in up to the operator's PIN (the licence check passed by the server's test call).</summary>
+        /// <summary>A new paid account logged in, remembered, up to the operator's PIN (the licence check passed by the server's test call).</summary>
         protected void LoginPaid()
         {
             Start();
@@ -106,6 +110,7 @@ namespace Ivy.Tests
             SignUp();
             RunUntil(() => TestApp.Shown<LoginScreen>());
             server.SetPaid(User, Now(30));
+            Get<LoginScreen>().toggleRemember.isOn = true;
             Login();
             RunUntil(() => TestApp.Shown<OperatorLoginScreen>());
         }
