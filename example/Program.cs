@@ -77,6 +77,7 @@ namespace Ivy
 
         static void Run(GameObject app, string[] words)
         {
+            if (words[0] == "set" || words[0] == "call") words = PathWithSpaces(words);
             string argument = words.Length > 2 ? string.Join(" ", words, 2, words.Length - 2) : null;
             switch (words[0])
             {
@@ -87,6 +88,26 @@ namespace Ivy
                 case "camera": WebCamTexture.source = words[1]; break;
                 default: Console.WriteLine(Help); break;
             }
+        }
+
+        // A path may hold spaces, as a menu's name does: it ends at the first space where it names an object.
+        static string[] PathWithSpaces(string[] words)
+        {
+            string rest = string.Join(" ", words, 1, words.Length - 1);
+            int end = rest.IndexOf(' ');
+            while (end > 0 && !Exists(rest.Substring(0, end))) end = rest.IndexOf(' ', end + 1);
+            if (end < 0) return words;
+            string[] tail = rest.Substring(end + 1).Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+            string[] joined = new string[2 + tail.Length];
+            joined[0] = words[0];
+            joined[1] = rest.Substring(0, end);
+            tail.CopyTo(joined, 2);
+            return joined;
+        }
+
+        static bool Exists(string path)
+        {
+            try { Scene.Find(path); return true; } catch (ArgumentException) { return false; }
         }
     }
 }

@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Text;
 using TMPro;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
@@ -49,6 +50,27 @@ namespace Ivy
             { "SalesScreen.salesList", typeof(SaleRow) }, { "StatsFilterScreen.itemsList", typeof(FilterItemRow) }
         };
 
+        // The row editors' fields and the handler each one's change calls, by "Row.field"; the
+        // prices and the discount call theirs when the edit ends, as the rows rewrite them.
+        static readonly Dictionary<string, string> edits = new Dictionary<string, string>
+        {
+            { "CategoryRow.inputName", "OnNameChange" }, { "CategoryRow.dropdownVat", "OnVatChange" },
+            { "CategoryRow.dropdownUnit", "OnUnitChange" }, { "CategoryRow.disableToggle", "OnDisableToggleChange" },
+            { "ItemRow.inputName", "OnNameChange" }, { "ItemRow.inputId", "OnIDChange" }, { "ItemRow.inputBarcode", "OnBarcodeChange" },
+            { "ItemRow.dropdownCategory", "OnCategoryChange" }, { "ItemRow.dropdownVat", "OnVatChange" },
+            { "ItemRow.dropdownUnit", "OnUnitChange" }, { "ItemRow.disableToggle", "OnDisableToggleChange" },
+            { "ItemRow.inputPriceWithoutVat", "OnBasePriceChange" }, { "ItemRow.inputPriceWithVat", "OnFinalPriceChange" },
+            { "ItemRow.inputDiscount", "OnDiscountChange" }, { "OperatorRow.nameInput", "OnNameChange" },
+            { "OperatorRow.idInput", "OnIdChange" }, { "OperatorRow.passInput", "OnPasswordChange" },
+            { "OperatorRow.dropdownRole", "OnRoleChange" }, { "OperatorRow.disableToggle", "OnDisableToggleChange" },
+            { "WorkplaceRow.inputName", "OnNameChange" }, { "SubscriberRow.inputName", "OnNameChange" },
+            { "SubscriberRow.inputEmail", "OnEmailChange" }
+        };
+        static readonly HashSet<string> endEdits = new HashSet<string>
+        {
+            "ItemRow.inputPriceWithoutVat", "ItemRow.inputPriceWithVat", "ItemRow.inputDiscount"
+        };
+
         // Sizes of the arrays of UI parts, by "Owner.field".
         static readonly Dictionary<string, int> arrays = new Dictionary<string, int>
         {
@@ -66,12 +88,15 @@ namespace Ivy
             "MainMenu.currentMenu", "MainMenu.topBarTitle", "MenuButton.menu", "Menu.screen", "FieldValidation.matchField"
         };
 
-        // The menu tree: name, screen, action component, and who sees it.
+        // The menu tree: name, screen, action component, and who sees it. A menu with children opens
+        // them from the menu and its screen from a dashboard tile (Library). Dealers get the register
+        // and the printer too: an expired session in the register (SalesScreen's interstitial) can
+        // only be a dealer's.
         static readonly (string name, Type screen, Type action, string parent, Menu.AccountType account, Operator.Role? role, bool audit)[] menus =
         {
             ("Dashboard", typeof(DashboardScreen), null, null, Menu.AccountType.All, null, false),
-            ("Register", typeof(RegisterScreen), null, null, Menu.AccountType.Normal, null, false),
-            ("Library", null, null, null, Menu.AccountType.All, null, true),
+            ("Register", typeof(RegisterScreen), null, null, Menu.AccountType.All, null, false),
+            ("Library", typeof(LibraryScreen), null, null, Menu.AccountType.All, null, true),
             ("Categories", typeof(CategoryScreen), null, "Library", Menu.AccountType.All, null, true),
             ("Items", typeof(ItemScreen), null, "Library", Menu.AccountType.All, null, true),
             ("Operators", typeof(OperatorScreen), null, "Library", Menu.AccountType.All, Operator.Role.Manager, true),
@@ -80,8 +105,8 @@ namespace Ivy
             ("Statistics", null, null, null, Menu.AccountType.All, null, true),
             ("Sales", typeof(StatsScreen), null, "Statistics", Menu.AccountType.All, null, true),
             ("Operator log", typeof(OperatorStatsScreen), null, "Statistics", Menu.AccountType.All, Operator.Role.Manager, true),
-            ("Fiscal printer", typeof(FiscalPrinterScreen), null, null, Menu.AccountType.Normal, null, false),
-            ("Fiscal reports", typeof(FiscalReportsScreen), null, null, Menu.AccountType.Normal, null, true),
+            ("Fiscal printer", typeof(FiscalPrinterScreen), null, null, Menu.AccountType.All, null, false),
+            ("Fiscal reports", typeof(FiscalReportsScreen), null, null, Menu.AccountType.All, null, true),
             ("Settings", typeof(SettingsScreen), null, null, Menu.AccountType.All, null, true),
             ("Subscription", typeof(SubscriptionScreen), null, null, Menu.AccountType.All, null, false),
             ("Export database", null, typeof(MenuDBExport), null, Menu.AccountType.All, Operator.Role.Manager, true),
@@ -168,6 +193,25 @@ namespace Ivy
             ResolutionChangeSlider scale = Add<ResolutionChangeSlider>(settings.sliderScreenScale.gameObject);
             scale.slider = settings.sliderScreenScale;
             scale.canvasScaler = ui.GetComponent<CanvasScaler>();
+            settings.sliderScreenScale.onValueChanged.AddListener(_ => { scale.OnValueChanged(); settings.OnScreenScaleChange(); });
+            settings.inputToggleScreenSaver.toggle.onValueChanged.AddListener(_ => settings.OnScreenSaverChange());
+            settings.inputToggleScreenSaver.inputField.onEndEdit.AddListener(_ => settings.OnScreenSaverChange());
+            settings.toggleKeepScreenOnToggle.onValueChanged.AddListener(_ => settings.OnKeepScreenOnChange());
+            settings.toggleKeepBluetoothOnToggle.onValueChanged.AddListener(_ => settings.OnKeepBluetoothOnChange());
+            settings.discountDropdown.onValueChanged.AddListener(_ => settings.OnDiscountDropdownChange());
+            Add<Button>(settings.blockerDiscount.gameObject).onClick.AddListener(settings.OnDiscountBlockerClick);
+            // The open sales are part of the register screen; nothing shows them by themselves.
+            Get<SalesScreen>().gameObject.SetActive(true);
+            // The printer screen's refresh button turns a spinner while a scan runs.
+            Add<Spinner>(Child(Get<FiscalPrinterScreen>().buttonRefresh, "Spinner")).enabled = false;
+            // The library's section buttons: the n-th opens the n-th section.
+            LibraryScreen library = Get<LibraryScreen>();
+            GameObject sections = Child(library.gameObject, "sections");
+            foreach (string name in new[] { "Categories", "Items", "Operators", "Subscribers", "Workplaces" })
+            {
+                GameObject button = Child(sections, name);
+                Add<Button>(button).onClick.AddListener(() => library.OnButtonClicked(button));
+            }
             Drain();
             return app;
         }
@@ -244,6 +288,7 @@ namespace Ivy
                 else if (fieldType == typeof(GameObject) || fieldType == typeof(Transform) || typeof(Component).IsAssignableFrom(fieldType))
                 {
                     field.SetValue(component, Part(component.gameObject, field.Name, fieldType, key));
+                    if (edits.TryGetValue(ownKey, out string handler)) Listen(field.GetValue(component), (MonoBehaviour)component, handler, endEdits.Contains(ownKey));
                 }
             }
         }
@@ -256,10 +301,10 @@ namespace Ivy
         static object Part(GameObject owner, string name, Type type, string key)
         {
             GameObject go = Child(owner, name, !hidden.Contains(key));
+            if (key == "RecordRow.editor") Add<ResizeCheck>(go);
             if (type == typeof(GameObject)) return go;
             if (type == typeof(Transform)) return go.transform;
             if (type == typeof(TMP_Text)) type = typeof(TextMeshProUGUI);
-            if (key == "RecordRow.editor") Add<ResizeCheck>(go);
             if (type == typeof(DictionaryItem)) Add<TextMeshProUGUI>(go);
             return Add(go, type);
         }
@@ -272,12 +317,25 @@ namespace Ivy
             Add<VerticalLayoutGroup>(content);
             scrollRect.content = (RectTransform)content.transform;
             GameObject template = Child(content, "Row", false);
+            ((RectTransform)template.transform).sizeDelta = new Vector2(800, 100);
             Add<Image>(template);
             Add<CanvasGroup>(template);
             if (row != null) Add(template, row);
             List list = Add<List>(go);
             list.scrollRect = scrollRect;
             return list;
+        }
+
+        // The editor's persistent call: the field's event calls the handler, without the value,
+        // through a component on the field, so that each copy of a row template calls its own row.
+        static void Listen(object part, MonoBehaviour target, string handler, bool endEdit)
+        {
+            SceneCall call = ((Component)part).gameObject.AddComponent<SceneCall>();
+            call.target = target;
+            call.method = handler;
+            if (part is TMP_InputField input) (endEdit ? (UnityEvent<string>)input.onEndEdit : input.onValueChanged).AddListener(call.OnText);
+            else if (part is TMP_Dropdown dropdown) dropdown.onValueChanged.AddListener(call.OnIndex);
+            else if (part is Toggle toggle) toggle.onValueChanged.AddListener(call.OnToggle);
         }
 
         static GameObject Child(GameObject parent, string name, bool active = true)
@@ -317,7 +375,7 @@ namespace Ivy
             {
                 Transform next = null;
                 for (int c = 0; c < found.transform.childCount && next == null; c++)
-                    if (found.transform.GetChild(c).name == names[i]) next = found.transform.GetChild(c);
+                    if (Named(found.transform.GetChild(c)) == names[i]) next = found.transform.GetChild(c);
                 found = next == null ? null : next.gameObject;
             }
             if (found == null) throw new ArgumentException("No object at " + path);
@@ -326,7 +384,17 @@ namespace Ivy
 
         public static string PathOf(GameObject go)
         {
-            return go.transform.parent == null ? go.name : PathOf(go.transform.parent.gameObject) + "/" + go.name;
+            return go.transform.parent == null ? go.name : PathOf(go.transform.parent.gameObject) + "/" + Named(go.transform);
+        }
+
+        // A child's name in a path; one named as an earlier sibling gets "#n", n the earlier ones
+        // (the rows of a list: Row(Clone), Row(Clone)#1...).
+        static string Named(Transform child)
+        {
+            int same = 0;
+            for (int i = 0; i < child.GetSiblingIndex(); i++)
+                if (child.parent.GetChild(i).name == child.name) same++;
+            return same == 0 ? child.name : child.name + "#" + same;
         }
 
         /// <summary>
@@ -361,11 +429,12 @@ namespace Ivy
         }
 
         /// <summary>
-        /// Types into an input, sets a toggle, dropdown or slider, or scrolls a list, as a person does.
+        /// Types into an input (and leaves it, which ends the edit), sets a toggle, dropdown or slider,
+        /// or scrolls a list, as a person does.
         /// </summary>
         public static void Set(GameObject go, string value)
         {
-            if (go.GetComponent<TMP_InputField>() is TMP_InputField input) input.text = value;
+            if (go.GetComponent<TMP_InputField>() is TMP_InputField input) { input.ActivateInputField(); input.text = value; input.DeactivateInputField(); }
             else if (go.GetComponent<Toggle>() is Toggle toggle) toggle.isOn = value == "1" || value.ToLower() == "true";
             else if (go.GetComponent<TMP_Dropdown>() is TMP_Dropdown dropdown) dropdown.value = int.Parse(value);
             else if (go.GetComponent<Slider>() is Slider slider) slider.value = float.Parse(value, CultureInfo.InvariantCulture);
@@ -395,6 +464,22 @@ namespace Ivy
             if (type.IsEnum) return Enum.Parse(type, value);
             if (typeof(Object).IsAssignableFrom(type)) { GameObject go = Find(value); return type == typeof(GameObject) ? go : go.GetComponent(type); }
             return System.Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
+        }
+    }
+
+    /// <summary>A persistent call of the scene: calls target's method, which takes no value.</summary>
+    public class SceneCall : MonoBehaviour
+    {
+        public MonoBehaviour target;
+        public string method;
+
+        public void OnText(string text) { Call(); }
+        public void OnIndex(int index) { Call(); }
+        public void OnToggle(bool on) { Call(); }
+
+        void Call()
+        {
+            target.GetType().GetMethod(method, BindingFlags.Public | BindingFlags.Instance, Type.EmptyTypes).Invoke(target, null);
         }
     }
 }

@@ -247,6 +247,46 @@ namespace Ivy
         }
 
         /// <summary>
+        /// Every category of the database: ID is its number in the list, VAT the rate of its group.
+        /// </summary>
+        public string GetCategoriesCSV()
+        {
+            StringBuilder csv = new StringBuilder();
+            AppendRow(csv, "ID", "Name", "VAT", "Unit", "Active");
+            for (int i = 0; i < DB.current.data.categories.Count; i++)
+            {
+                Category category = DB.current.data.categories[i];
+                VatGroup vat = string.IsNullOrEmpty(category.vat) ? null : DB.current.GetRecord<VatGroup>(category.vat);
+                Unit unit = string.IsNullOrEmpty(category.unit) ? null : DB.current.GetRecord<Unit>(category.unit);
+                AppendRow(csv,
+                    (i + 1).ToString(CultureInfo.InvariantCulture),
+                    category.name,
+                    vat != null ? vat.vat.ToString("0.##", CultureInfo.InvariantCulture) : "",
+                    unit != null ? unit.name : "",
+                    category.active ? "1" : "0");
+            }
+            return csv.ToString();
+        }
+
+        /// <summary>
+        /// Every operator of the database by its number; PINs and passwords are left out.
+        /// </summary>
+        public string GetOperatorsCSV()
+        {
+            StringBuilder csv = new StringBuilder();
+            AppendRow(csv, "ID", "Name", "Role", "Active");
+            foreach (Operator op in DB.current.data.operators)
+            {
+                AppendRow(csv,
+                    op.pid.ToString(CultureInfo.InvariantCulture),
+                    op.name,
+                    Dictionary.Translate(op.role.ToString()),
+                    op.active ? "1" : "0");
+            }
+            return csv.ToString();
+        }
+
+        /// <summary>
         /// The lowest item number from 101 up that no item has.
         /// </summary>
         protected int GetLowestAvailableID(HashSet<int> usedIds)

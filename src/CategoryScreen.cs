@@ -139,6 +139,10 @@ namespace Ivy
 					new ExtensionFilter("CSV Files", "csv")
 				};
 				var paths = StandaloneFileBrowser.OpenFolderPanel("Select folder", "", false);
+				if (paths.Length > 0)
+				{
+					csvManager.ShareFile(csvManager.ExportCSV(csvManager.GetCategoriesCSV(), "DB_Categories", paths[0]));
+				}
 			}
 			catch { }
 

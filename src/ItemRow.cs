@@ -397,16 +397,17 @@ namespace Ivy
 			}
 			System.Array.Sort(intArray);
 
+			int id = 101;
 			for (int i = 0; i < intArray.Length; i++)
 			{
-				// The first sorted pid that is not 101 + its position marks the gap. A pid below
-				// 101 at position 0 returns 101.
-				if (i + 101 != intArray[i])
+				// Sorted, so a pid equal to id takes it; pids below 101 and repeated ones are passed
+				// over.
+				if (intArray[i] == id)
 				{
-					return i + 101;
+					id++;
 				}
 			}
-			return intArray.Length + 101;
+			return id;
 		}
 
 		/// <summary>

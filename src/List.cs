@@ -134,13 +134,12 @@ namespace Ivy
             {
                 for(int i = 0; i < itemsPerRow; i++)
                 {
-                    // The index is bumped before the event, unlike in Init, so the indexes passed
-                    // here start one past the last one used in Init.
-                    if (lastLoadedIndex + 1 < recordsCount)
+                    // As in Init, lastLoadedIndex is the next record to show.
+                    if (lastLoadedIndex < recordsCount)
                     {
                         var newItem = AddRow();
-                        lastLoadedIndex += 1;
                         OnRowAdded.Invoke(lastLoadedIndex, newItem);
+                        lastLoadedIndex += 1;
                     }
                 }                
             }

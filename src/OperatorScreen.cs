@@ -86,9 +86,12 @@ namespace Ivy
                     new ExtensionFilter("CSV Files", "csv" )
                 };
 
-                // The chosen folder is ignored, and exceptions are swallowed so the veil is always
-                // hidden.
-                StandaloneFileBrowser.OpenFolderPanel("Select folder", "", false);
+                // Exceptions are swallowed so the veil is always hidden.
+                var paths = StandaloneFileBrowser.OpenFolderPanel("Select folder", "", false);
+                if (paths.Length > 0)
+                {
+                    csvManager.ShareFile(csvManager.ExportCSV(csvManager.GetOperatorsCSV(), "DB_Operators", paths[0]));
+                }
             }
             catch
             {
