@@ -34,6 +34,8 @@ namespace Ivy
         public static GameObject Start(string region, string dataFolder, string serverUrl)
         {
             Application.persistentDataPath = dataFolder;
+            // The printer in range has the firmware of the start's region.
+            Devices.BluetoothRadio.DefaultCountry = region;
             PlayerPrefs.SetString("serverUrl", serverUrl);
             PlayerPrefs.Save();
             // The update check runs before Init reads the setting.

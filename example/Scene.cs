@@ -35,7 +35,7 @@ namespace Ivy
             (typeof(ItemScreen), typeof(LibraryScreen)), (typeof(OperatorScreen), typeof(LibraryScreen)),
             (typeof(SubscriberScreen), typeof(LibraryScreen)), (typeof(WorkplacesScreen), typeof(LibraryScreen)),
             (typeof(GalleryScreen), null), (typeof(StatsScreen), null), (typeof(StatsFilterScreen), null),
-            (typeof(GraphScreen), null), (typeof(ReverseSaleScreen), null), (typeof(OperatorStatsScreen), null),
+            (typeof(GraphScreen), typeof(StatsScreen)), (typeof(ReverseSaleScreen), null), (typeof(OperatorStatsScreen), null),
             (typeof(FiscalPrinterScreen), null), (typeof(FiscalReportsScreen), null), (typeof(SettingsScreen), null),
             (typeof(SubscriptionScreen), null)
         };
@@ -64,11 +64,20 @@ namespace Ivy
             { "OperatorRow.idInput", "OnIdChange" }, { "OperatorRow.passInput", "OnPasswordChange" },
             { "OperatorRow.dropdownRole", "OnRoleChange" }, { "OperatorRow.disableToggle", "OnDisableToggleChange" },
             { "WorkplaceRow.inputName", "OnNameChange" }, { "SubscriberRow.inputName", "OnNameChange" },
-            { "SubscriberRow.inputEmail", "OnEmailChange" }
+            { "SubscriberRow.inputEmail", "OnEmailChange" },
+            // The register's, the payment's and the statistics' own fields, the same way.
+            { "RegisterScreen.searchField", "Refresh" }, { "PaymentScreen.inputSaleDiscount", "OnDiscountChange" },
+            { "PaymentScreen.eikInput", "OnEikChange" }, { "PaymentScreen.clientDiscountInput", "ApplyClientDiscount" },
+            { "PaymentScreen.toggleInvoice", "OnToggleChange" }, { "PaymentScreen.toggleVatNumber", "OnVatToggleChange" },
+            { "StatsScreen.dropdownGraphType", "OnTypeDropdownChange" }, { "StatsFilterScreen.operatorDropdown", "OnOperatorChange" },
+            { "StatsFilterScreen.filterTypeDropdown", "OnFilterTypeChange" }, { "StatsFilterScreen.actionDropdown", "OnActionChange" },
+            { "StatsFilterScreen.devicesDropdown", "OnDeviceChange" }, { "StatsFilterScreen.saleStatusDropdown", "OnSaleStatusChange" },
+            { "StatsFilterScreen.itemInput", "OnItemInputChange" }
         };
         static readonly HashSet<string> endEdits = new HashSet<string>
         {
-            "ItemRow.inputPriceWithoutVat", "ItemRow.inputPriceWithVat", "ItemRow.inputDiscount"
+            "ItemRow.inputPriceWithoutVat", "ItemRow.inputPriceWithVat", "ItemRow.inputDiscount",
+            "PaymentScreen.eikInput", "PaymentScreen.clientDiscountInput"
         };
 
         // Sizes of the arrays of UI parts, by "Owner.field".
@@ -81,7 +90,9 @@ namespace Ivy
         // Parts that start hidden, and references the scene leaves empty.
         static readonly HashSet<string> hidden = new HashSet<string>
         {
-            "LoginScreen.panelAudit", "ScreenSaver.screen", "RecordRow.savePanel"
+            "LoginScreen.panelAudit", "ScreenSaver.screen", "RecordRow.savePanel", "Graph.linePrefab", "PaymentScreen.eikInput",
+            "PaymentScreen.vatNumberInput", "PaymentScreen.companyNameInput", "PaymentScreen.addressInput", "PaymentScreen.frpInput",
+            "PaymentScreen.clientDiscountInput", "SaleRow.editorGo"
         };
         static readonly HashSet<string> empty = new HashSet<string>
         {
@@ -147,7 +158,8 @@ namespace Ivy
             }
             BuildMenu(mainMenu, built);
             Add<Numpad>(Child(singles[typeof(SalesScreen)].gameObject, "Numpad", false));
-            Add<Graph>(Child(singles[typeof(GraphScreen)].gameObject, "Graph"));
+            // The graph's camera draws its lines apart from the UI, so it is ready before the stats.
+            Add<Graph>(Child(app, "Graph"));
             Add<BarcodeReader>(Child(ui, "BarcodeReader", false));
             Add<ImageReader>(Child(ui, "ImageReader", false));
             Add<ScreenSaver>(Child(ui, "ScreenSaver"));
@@ -202,8 +214,14 @@ namespace Ivy
             Add<Button>(settings.blockerDiscount.gameObject).onClick.AddListener(settings.OnDiscountBlockerClick);
             // The open sales are part of the register screen; nothing shows them by themselves.
             Get<SalesScreen>().gameObject.SetActive(true);
+            // So is the graph of the statistics.
+            Get<GraphScreen>().gameObject.SetActive(true);
+            BuildRegister();
+            BuildStatistics(app);
             // The printer screen's refresh button turns a spinner while a scan runs.
             Add<Spinner>(Child(Get<FiscalPrinterScreen>().buttonRefresh, "Spinner")).enabled = false;
+            // The printer's info is a text of its info panel, hidden with it while the list shows.
+            Get<FiscalPrinterScreen>().labelInfo.transform.SetParent(Get<FiscalPrinterScreen>().panelInfo.transform, false);
             // The library's section buttons: the n-th opens the n-th section.
             LibraryScreen library = Get<LibraryScreen>();
             GameObject sections = Child(library.gameObject, "sections");
@@ -229,6 +247,93 @@ namespace Ivy
         static FieldValidation Validate(TMP_InputField input)
         {
             return Add<FieldValidation>(input.gameObject);
+        }
+
+        // The register's parts the code reads by position: the numpad's labels (each with its
+        // border) and keys, the payment methods' rows in PaymentMethods order (a button with its
+        // marker and name, then the amount), and the client's fields in the client list.
+        static void BuildRegister()
+        {
+            Numpad numpad = Get<Numpad>();
+            Add<GridLayoutGroup>(numpad.gameObject);
+            for (int i = 0; i < numpad.labelsArray.Length; i++)
+            {
+                int label = i;
+                numpad.labelsArray[i].text = new[] { "Price", "Discount", "Quantity" }[i];
+                Add<UnityEngine.UI.ProceduralImage.ProceduralImage>(Child(numpad.labelsArray[i].gameObject, "border"));
+                Add<Button>(numpad.labelsArray[i].gameObject).onClick.AddListener(() => numpad.OnLabelClick(label));
+            }
+            foreach (string key in new[] { "7", "8", "9", "4", "5", "6", "1", "2", "3", ".", "0", "<" })
+            {
+                TextMeshProUGUI text = Add<TextMeshProUGUI>(Child(numpad.gameObject, "Key" + key));
+                text.text = key;
+                Add<Button>(text.gameObject).onClick.AddListener(() => numpad.OnButtonClick(text));
+            }
+            PaymentScreen payment = Get<PaymentScreen>();
+            foreach (string method in Enum.GetNames(typeof(FiscalPrinterSale.PaymentMethods)))
+            {
+                GameObject row = Child(payment.paymentList, method);
+                GameObject button = Child(row, "button");
+                Add<TextMeshProUGUI>(Child(button, "marker", false)).text = "x";
+                Add<DictionaryItem>(Add<TextMeshProUGUI>(Child(button, "name")).gameObject);
+                Add<Button>(button).onClick.AddListener(() => payment.OnButtonClick(row.transform));
+                TMP_InputField amount = Add<TMP_InputField>(Child(row, "amount"));
+                amount.onValueChanged.AddListener(_ => payment.OnInputChange());
+                amount.onEndEdit.AddListener(_ => payment.FormatPrices());
+            }
+            foreach (TMP_InputField input in new[] { payment.eikInput, payment.vatNumberInput, payment.companyNameInput, payment.addressInput, payment.frpInput, payment.clientDiscountInput })
+                input.transform.SetParent(payment.clientList.transform, false);
+            Validate(payment.eikInput);
+            Validate(payment.companyNameInput);
+        }
+
+        // The statistics' rows, read by position: a header of date, quantity and amount and the
+        // button that opens the row, then the sale's details (rows of three texts, the first with
+        // the reverse button); the operator log's header of date, operator and action and its
+        // button, then the details text; the filter's item matches, a name to click. The graph's
+        // camera and line; the calendars' 6 x 7 days.
+        static void BuildStatistics(GameObject app)
+        {
+            StatsScreen stats = Get<StatsScreen>();
+            GameObject row = stats.salesList.scrollRect.content.GetChild(0).gameObject;
+            Click(Child(Texts(Child(row, "header"), "date", "quantity", "amount"), "open"), stats, "OnEditClick", row.transform);
+            GameObject details = Child(row, "details");
+            GameObject line = Texts(Child(details, "Row", false), "name", "quantity", "amount");
+            Add<Image>(line);
+            Add<Button>(Child(line, "reverse", false)).onClick.AddListener(stats.OnReverseClick);
+            Add<BaseList>(details);
+            OperatorStatsScreen operators = Get<OperatorStatsScreen>();
+            row = operators.operatorLogsList.scrollRect.content.GetChild(0).gameObject;
+            Click(Child(Texts(Child(row, "header"), "date", "operator", "action"), "open"), operators, "OnEditClick", row.transform);
+            Texts(Child(row, "details"), "text");
+            row = Get<StatsFilterScreen>().itemsList.scrollRect.content.GetChild(0).gameObject;
+            Texts(row, "name");
+            Add<Button>(row).onClick.AddListener(row.GetComponent<FilterItemRow>().OnClick);
+            Graph graph = Get<Graph>();
+            Add<Camera>(Child(graph.gameObject, "Camera"));
+            Add<LineRenderer>(graph.linePrefab);
+            foreach (CalendarUI calendar in app.GetComponentsInChildren<CalendarUI>(true))
+            {
+                calendar.gameObject.SetActive(false);
+                for (int i = 0; i < 42 && calendar.daysPanel.transform.childCount < 42; i++)
+                    Texts(Add<Image>(Child(calendar.daysPanel, "Day (" + i + ")")).gameObject, "Text");
+            }
+        }
+
+        static GameObject Texts(GameObject go, params string[] names)
+        {
+            foreach (string name in names) Add<TextMeshProUGUI>(Child(go, name));
+            return go;
+        }
+
+        // A button of a row template: each copy calls the screen's handler with its own row.
+        static void Click(GameObject button, MonoBehaviour target, string handler, Transform row)
+        {
+            SceneCall call = button.AddComponent<SceneCall>();
+            call.target = target;
+            call.method = handler;
+            call.row = row;
+            Add<Button>(button).onClick.AddListener(call.OnClick);
         }
 
         static void BuildMenu(MainMenu mainMenu, Dictionary<Type, Screen> built)
@@ -467,7 +572,7 @@ namespace Ivy
         }
     }
 
-    /// <summary>A persistent call of the scene: calls target's method, which takes no value.</summary>
+    /// <summary>A persistent call of the scene: calls target's method, which takes no value (or a row's button's row).</summary>
     public class SceneCall : MonoBehaviour
     {
         public MonoBehaviour target;
@@ -476,6 +581,14 @@ namespace Ivy
         public void OnText(string text) { Call(); }
         public void OnIndex(int index) { Call(); }
         public void OnToggle(bool on) { Call(); }
+
+        /// <summary>A row's button: the handler gets the row.</summary>
+        public Transform row;
+
+        public void OnClick()
+        {
+            target.GetType().GetMethod(method, new[] { typeof(Transform) }).Invoke(target, new object[] { row });
+        }
 
         void Call()
         {

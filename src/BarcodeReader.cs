@@ -7,7 +7,7 @@ namespace Ivy
 {
     /// <summary>
     /// Reads barcodes from the camera while scanning: each new code goes to the callback once, until
-    /// ClearInput lets the same code be read again.
+    /// ClearInput lets the same code be read again when it comes back into view.
     /// </summary>
     [Singleton]
     public class BarcodeReader : CameraPreview
@@ -17,13 +17,15 @@ namespace Ivy
 
         protected Action<string> onBarcode;
         protected string lastBarcode;
+        // What the last decoded frame showed: a code that stays in view is read once.
+        protected string inView;
         protected int frame;
         protected BarcodeReaderGeneric reader;
 
         public void StartScan(Action<string> onBarcode)
         {
             this.onBarcode = onBarcode;
-            lastBarcode = null;
+            lastBarcode = inView = null;
             gameObject.SetActive(true);
         }
 
@@ -46,7 +48,9 @@ namespace Ivy
                 return;
             }
             string barcode = Decode();
-            if (string.IsNullOrEmpty(barcode) || barcode.Equals(lastBarcode))
+            string seen = inView;
+            inView = barcode;
+            if (string.IsNullOrEmpty(barcode) || barcode.Equals(lastBarcode) || barcode.Equals(seen))
             {
                 return;
             }

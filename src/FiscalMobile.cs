@@ -105,9 +105,6 @@ namespace Ivy
             // the previous value or null.
             Observable.NextFrame ().Subscribe (_ => {
 				printer = new FiscalPrinterDaisy (bluetoothManager, bluetoothManager.device);
-				if (printer != null) {
-					printer.CheckSalesStatus();
-				}
 				// Only the newest printer may receive data, so handlers from earlier connections
 				// are removed.
 				bluetoothManager.OnDataReceive.RemoveAllListeners ();

@@ -324,8 +324,8 @@ namespace Ivy {
 
         // ищет несинхронизированные чеки в логе и проверяет статус при помощи команды klen
         public void CheckSalesStatus() {
-            // Walks newest first and checks only the latest unfinished sale; Finished calls this
-            // method again, so sales are checked one by one until none are left.
+            // Walks newest first and checks only the latest unfinished sale; once the journal settles
+            // it, Finished calls this method again, so sales are checked one by one.
             var salesLog = SalesLog.Load(DateTime.Now);
 
             for(int i = salesLog.items.Count - 1; i >= 0; i--) {
@@ -375,9 +375,9 @@ namespace Ivy {
                     decimal total = (decimal)sale.Total;
 
                     SalesLog.Add(sale);
-                }
 
-                CheckSalesStatus();
+                    CheckSalesStatus();
+                }
             };
             klenCmd.Send();
 

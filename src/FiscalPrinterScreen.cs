@@ -84,6 +84,10 @@ namespace Ivy {
 						// Code page 1251 is Windows Cyrillic, applied only to "bg" printers.
 						fiscal.printer.SetEncoding(1251); 
 					}
+					// The journal is read only from the printer this device is locked to, in its encoding.
+					fiscal.printer.CheckSalesStatus();
+					// The clock read before the check went into the info the check replaced.
+					CheckPrinterTime();
 
 					RefreshInfo();
 				} else {

@@ -201,7 +201,9 @@ namespace Ivy
 			{
 				foreach (SaleInfo sa in currentSale.data)
 				{
-					sa.discPerc = sa.discPerc + discount;
+					// The line's own percent is taken from its restored discount, not from the
+					// last pass.
+					sa.discPerc = (sa.soldItem.PriceWithVat > 0 ? sa.disc / sa.soldItem.PriceWithVat * 100 : 0) + discount;
 					// Sum priority adds the percentages, e.g. 30 + 80 = 110, which is capped at
 					// 99.99 so an item never becomes free.
 					if(sa.discPerc >= 100)

@@ -307,8 +307,6 @@ namespace Ivy
             if (!success)
             {
                 currentSale.st = Sale.Status.Canceled;
-                currentSale.docNo = "";
-                currentSale.invNo = "";
                 subscriptionScreen.LogOperator(OperatorLogInfo.Action.CancelSale, currentSale.docNo);
             }
             else
@@ -319,6 +317,9 @@ namespace Ivy
             SalesLog.Add(currentSale);
             if (!success)
             {
+                // Logged with its numbers; a retry prints under new ones.
+                currentSale.docNo = "";
+                currentSale.invNo = "";
                 return;
             }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using UniRx;
 using UnityEngine;
 
 namespace Ivy
@@ -149,7 +150,9 @@ namespace Ivy
             if (deviceId.Equals(Cloud.deviceId) && File.Exists(path))
             {
                 T log = JSON.Load<T>(path);
-                callback?.Invoke(log != null, log);
+                // Answered on the next frame, as the server's answer is, so a screen that asks as
+                // it is enabled has its lists awake by then.
+                Observable.NextFrame().Subscribe((UniRx.Unit _) => callback?.Invoke(log != null, log)).AddTo(this);
                 return;
             }
 

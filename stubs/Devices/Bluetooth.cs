@@ -20,8 +20,9 @@ namespace Devices
 
     /// <summary>
     /// The radio and the devices in its range. By default one Daisy printer is in range
-    /// (serial DY448967, FM 36607003, bg, named "DAISY FX1200", MAC 00:13:7B:44:89:67); it is
-    /// made anew, with the memory kept in that folder, whenever persistentDataPath changes. A test
+    /// (serial DY448967, FM 36607003, of the country DefaultCountry, named "DAISY FX1200", MAC
+    /// 00:13:7B:44:89:67); it is made anew, with the memory kept in that folder, whenever
+    /// persistentDataPath or DefaultCountry changes. A test
     /// adds others with Add, takes them away with Remove or Clear (the list then stays as the test
     /// left it), and gets back to one default printer with Reset.
     /// </summary>
@@ -30,6 +31,10 @@ namespace Devices
         private static readonly object gate = new object();
         private static List<DaisyPrinter> printers;
         private static string defaultFolder;
+        private static string defaultCountry;
+
+        /// <summary>"bg" or "ro": the firmware of the default printer (the start sets its region).</summary>
+        public static string DefaultCountry = "bg";
 
         static BluetoothRadio()
         {
@@ -55,11 +60,12 @@ namespace Devices
             // The default printer belongs to the data folder: made on first use (so it reads its
             // memory from the persistentDataPath the start program has set by then) and made
             // again when the folder changes, until a test changes the list itself.
-            if (printers == null || (defaultFolder != null && defaultFolder != Application.persistentDataPath))
+            if (printers == null || (defaultFolder != null && (defaultFolder != Application.persistentDataPath || defaultCountry != DefaultCountry)))
             {
                 printers?.ForEach(p => p.Forget());
-                printers = new List<DaisyPrinter> { new DaisyPrinter() };
+                printers = new List<DaisyPrinter> { new DaisyPrinter(country: DefaultCountry) };
                 defaultFolder = Application.persistentDataPath;
+                defaultCountry = DefaultCountry;
             }
             return printers;
         }
@@ -120,8 +126,9 @@ namespace Devices
             lock (gate)
             {
                 printers?.ForEach(p => p.Forget());
-                printers = new List<DaisyPrinter> { new DaisyPrinter() };
+                printers = new List<DaisyPrinter> { new DaisyPrinter(country: DefaultCountry) };
                 defaultFolder = Application.persistentDataPath;
+                defaultCountry = DefaultCountry;
                 return printers[0];
             }
         }

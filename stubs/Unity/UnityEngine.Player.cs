@@ -635,9 +635,10 @@ namespace UnityEngine
 
         public static string version { get; set; } = "1.0";
 
-        public static RuntimePlatform platform { get; set; } = RuntimePlatform.WindowsEditor;
+        // A player, not the editor: the app runs as its build does (the editor skips the register's printer-sync check).
+        public static RuntimePlatform platform { get; set; } = RuntimePlatform.WindowsPlayer;
 
-        public static bool isEditor { get; set; } = true;
+        public static bool isEditor { get; set; } = false;
 
         public static int targetFrameRate { get; set; } = -1;
 

@@ -184,7 +184,7 @@ namespace UnityEngine
 
     public enum TextureFormat { ARGB32 = 5, RGB24 = 3 }
     public enum TextureWrapMode { Clamp = 1 }
-    public enum RuntimePlatform { WindowsEditor = 7, IPhonePlayer = 8, Android = 11 }
+    public enum RuntimePlatform { WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11 }
     public enum KeyCode { Tab = 9, Return = 13, Escape = 27, RightShift = 303, LeftShift = 304, LeftControl = 306 }
 
     public struct Mathf

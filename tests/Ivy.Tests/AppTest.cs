@@ -103,9 +103,9 @@ namespace Ivy.Tests
         }
 
         /// <summary>A new paid account logged in, remembered, up to the operator's PIN (the licence check passed by the server's test call).</summary>
-        protected void LoginPaid()
+        protected void LoginPaid(string region = "bg")
         {
-            Start();
+            Start(region);
             AcceptAgreements();
             SignUp();
             RunUntil(() => TestApp.Shown<LoginScreen>());
@@ -121,6 +121,20 @@ namespace Ivy.Tests
             screen.pinInput.text = pin;
             screen.OperatorLogin();
             Wait(0.1f);
+        }
+
+        /// <summary>From the dashboard: opens the fiscal printer screen, scans, connects the default printer, answers Yes to the lock and waits until its info is read.</summary>
+        protected void ConnectPrinter()
+        {
+            Get<DashboardScreen>().ShowMenuScreen(Scene.Find("App/UI/MainMenu/menusParent/Fiscal printer").GetComponent<Menu>());
+            FiscalPrinterScreen screen = Get<FiscalPrinterScreen>();
+            RunUntil(() => screen.listDevices.GetRowCount() > 0);
+            screen.Connect(screen.listDevices.GetRow(0).GetComponent<FiscalDeviceRow>());
+            RunUntil(() => Message() == "Are you sure you want to lock your device to this fiscal printer?");
+            app.GetComponentInChildren<Veil>(true).OnYes();
+            // In "bg" the payment types a new printer lacks are set right after.
+            RunUntil(() => !string.IsNullOrEmpty(Cloud.printerSerial) && Message() == null && screen.panelInfo.activeSelf
+                && (Cloud.region == "ro" || Get<FiscalMobile>().printer?.info.paymentsSynced == true));
         }
 
         /// <summary>What another device of the account sends: a request straight to the server, with its own login.</summary>

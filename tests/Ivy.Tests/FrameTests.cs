@@ -236,6 +236,10 @@ namespace Ivy.Tests
             Stock();
             Relogin();
             OperatorLogin(SeedPin);
+            // The register sells only items the printer has.
+            ConnectPrinter();
+            Get<FiscalPrinterScreen>().Sync();
+            RunUntil(() => Get<FiscalPrinterSync>().IsItemSynced(DB.current.GetRecord<Item>("i1")));
             MainMenu menu = Get<MainMenu>();
             SettingsScreen settings = Get<SettingsScreen>();
 
