@@ -301,7 +301,7 @@ namespace Ivy.CloudServer {
             if (target == null) return fill(Fail("User not found"));
             if (subTime <= 0) return fill(Fail("Invalid subscription time"));
             double cost = Math.Ceiling(subTime / (double)SecondsPerCredit);
-            if (dealer.credits < cost) return fill(Fail("Not enough credits"));
+            if (dealer.credits < cost) return fill(Fail("unpaid"));
             target.sub = Math.Max(Now(), target.sub) + subTime;
             dealer.credits -= cost;
             Persist();

@@ -444,7 +444,7 @@ namespace Ivy.Tests
             row.inputEmail.text = "client@shop.bg";
             row.inputMonths.text = "2";
             row.OnSaveClick();
-            RunUntil(() => Message() == "Not enough credits");
+            RunUntil(() => Message() == "unpaid");
             Assert.Contains("\"email\":\"client@shop.bg\"", server.Dataset(User));
             OK();
 
