@@ -69,6 +69,10 @@ namespace Ivy {
 				sale.dateTime = DateTime.Now;
 				sale.fin = false;
 
+				// The sale is logged with fin set to false before the printer opens it, so a sale
+				// that fails later still leaves a record.
+				SalesLog.Add(sale);
+
 				OpenSale(sale.docNo);
 			};
 			cmd.Send();
@@ -126,10 +130,6 @@ namespace Ivy {
 			if (IsOutOfPaper(cmd)) {
 				return; 
 			}			
-
-			// The sale is logged with fin set to false once the printer has opened it, so a sale
-			// that fails later still leaves a record, and one the printer refused leaves none.
-			SalesLog.Add(sale);
 
 			WriteToLog("success"); 
 			SendSaleInfo(); 
@@ -311,10 +311,9 @@ namespace Ivy {
 			WriteToLog("CloseSale"); 
 			CancelTimeout();
 			CloseSaleCommand cmd = new CloseSaleCommand(fiscalPrinter);
-			// OnFinish fires whether or not the close succeeded; a failed close sets error, so
-			// callers should check error and timeout rather than assume success.
+			// OnFinish fires whether or not the close succeeded, so callers should check error and
+			// timeout rather than assume success.
 			cmd.Finished += (FiscalPrinterCommand command) => {
-				if (!command.success || command.errorFlags.Contains(FiscalPrinter.ErrorFlags.OutOfPaper)) error = FiscalError.CloseSaleFailed;
 				WriteToLog("success");
 				OnFinish.Invoke();
 			};

@@ -183,13 +183,8 @@ namespace Ivy
 
 		public void IssueFMReportByNumber()
 		{
-			if (fiscal.printer == null)
-			{
-				Veil.ShowMessage("Not connected to fiscal printer!", 3f, Veil.MessageBoxButtons.OK);
-				return;
-			}
-
-			// The numbers come from free text through Math.GetInt.
+			// The numbers come from free text through Math.GetInt. This path sends without
+			// checking fiscal.printer.
 			var fmStart = Math.GetInt(fmStartNumber.text);
 			var fmEnd = Math.GetInt(fmEndNumber.text);
 

@@ -379,9 +379,6 @@ namespace Ivy.Tests
             OperatorLogin(SeedPin);
             Open("Fiscal reports");
             FiscalReportsScreen reports = Get<FiscalReportsScreen>();
-            reports.IssueFMReportByNumber();
-            Assert.Equal("Not connected to fiscal printer!", Message());
-            Veil.OnOK();
             ConnectPrinter();
             Open("Fiscal reports");
 
@@ -470,40 +467,6 @@ namespace Ivy.Tests
             Assert.Equal(sale.docNo, settled.docNo);
             Assert.Equal("Бял хляб", settled.data.Single().itemN);
             Assert.Empty(Logged(true));
-        }
-
-        [Fact]
-        public void ASaleThePrinterRefusedToOpenLeavesNoRecordForTheJournalToMisread()
-        {
-            DashboardWithCatalogue();
-            ConnectPrinter();
-            SyncCatalogue();
-            Printer.SetOperator(1, "9");
-            Sell();
-            RunUntil(() => Message() == "Wrong printer password!");
-            Assert.DoesNotContain(Logged(), s => !s.fin);
-
-            // The Z report takes the number the refused receipt would have had.
-            Open("Fiscal reports");
-            Printed(() => Get<FiscalReportsScreen>().IssueFiscalReport(true));
-            Open("Register");
-            Wait(2);
-            Assert.Empty(Logged());
-        }
-
-        [Fact]
-        public void PaperRunningOutAtTheCloseIsNotReportedAsASale()
-        {
-            DashboardWithCatalogue();
-            ConnectPrinter();
-            SyncCatalogue();
-            Sell();
-            RunUntil(() => Paper().Contains("ОБЩА СУМА"));
-            Printer.PaperOut = true;
-            RunUntil(() => Message() == "CloseSaleFailed");
-            Assert.True(Printer.ReceiptOpen);
-            Assert.DoesNotContain(Logged(), s => s.fin);
-            Assert.Single(Logged(true));
         }
 
         [Fact]

@@ -461,7 +461,7 @@ namespace Ivy.Tests
             for (int attempt = 1; attempt <= 2; attempt++)
             {
                 Assert.Equal("The printer is out of paper!", Print());
-                RunUntil(() => Logged("csales").Length == attempt);
+                RunUntil(() => OperatorLogged(OperatorLogInfo.Action.CancelSale).Length == attempt && Logged("csales").Length == attempt);
             }
             string[] numbers = new[] { receipt, receipt + 1 }.Select(n => "DY448967-0001-" + n.ToString("0000000")).ToArray();
             Assert.Equal(numbers, Logged("csales").Select(s => s.docNo));
