@@ -11,7 +11,6 @@ namespace Ivy
     {
         #region Editor data
         public bool required = true;
-        public int minLength = 0;
         /// <summary>
         /// When set, the text must equal this field's text (e.g. a password confirmation).
         /// </summary>
@@ -40,10 +39,6 @@ namespace Ivy
             if (required && text.Trim().Length == 0)
             {
                 return Fail(Dictionary.Translate("This field is required!"));
-            }
-            if (text.Length > 0 && text.Length < minLength)
-            {
-                return Fail(string.Format(Dictionary.Translate("Must be at least {0} characters long!"), minLength));
             }
             if (matchField != null && !text.Equals(matchField.text ?? ""))
             {
