@@ -90,7 +90,7 @@ namespace Ivy
         // Parts that start hidden, and references the scene leaves empty.
         static readonly HashSet<string> hidden = new HashSet<string>
         {
-            "LoginScreen.panelAudit", "ScreenSaver.screen", "RecordRow.savePanel", "Graph.linePrefab", "PaymentScreen.eikInput",
+            "LoginScreen.panelAudit", "ScreenSaver.screen", "RecordRow.editor", "RecordRow.savePanel", "Graph.linePrefab", "PaymentScreen.eikInput",
             "PaymentScreen.vatNumberInput", "PaymentScreen.companyNameInput", "PaymentScreen.addressInput", "PaymentScreen.frpInput",
             "PaymentScreen.clientDiscountInput", "SaleRow.editorGo"
         };
@@ -220,6 +220,10 @@ namespace Ivy
             BuildStatistics(app);
             // The printer screen's refresh button turns a spinner while a scan runs.
             Add<Spinner>(Child(Get<FiscalPrinterScreen>().buttonRefresh, "Spinner")).enabled = false;
+            // The rows' names are required, as the login's fields are.
+            Validate(built[typeof(CategoryScreen)].GetComponentInChildren<CategoryRow>(true).inputName);
+            Validate(built[typeof(ItemScreen)].GetComponentInChildren<ItemRow>(true).inputName);
+            Validate(built[typeof(OperatorScreen)].GetComponentInChildren<OperatorRow>(true).nameInput);
             // The printer's info is a text of its info panel, hidden with it while the list shows.
             Get<FiscalPrinterScreen>().labelInfo.transform.SetParent(Get<FiscalPrinterScreen>().panelInfo.transform, false);
             // The library's section buttons: the n-th opens the n-th section.
@@ -392,10 +396,18 @@ namespace Ivy
                 }
                 else if (fieldType == typeof(GameObject) || fieldType == typeof(Transform) || typeof(Component).IsAssignableFrom(fieldType))
                 {
-                    field.SetValue(component, Part(component.gameObject, field.Name, fieldType, key));
+                    field.SetValue(component, Part(Owner(component, ownKey), field.Name, fieldType, key));
                     if (edits.TryGetValue(ownKey, out string handler)) Listen(field.GetValue(component), (MonoBehaviour)component, handler, endEdits.Contains(ownKey));
                 }
             }
+        }
+
+        // A row's editor fields sit inside its editor, hidden with it while the row is closed.
+        static GameObject Owner(Component component, string key)
+        {
+            if (!(component is RecordRow row) || !edits.ContainsKey(key)) return component.gameObject;
+            if (row.editor == null) row.editor = (GameObject)Part(row.gameObject, "editor", typeof(GameObject), "RecordRow.editor");
+            return row.editor;
         }
 
         static bool IsSet(object value)

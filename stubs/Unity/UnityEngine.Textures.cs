@@ -170,6 +170,7 @@ namespace UnityEngine
         }
         public void Pause()
         {
+            Grab();
             isPlaying = false;
         }
         public void Stop()

@@ -76,6 +76,12 @@ namespace Ivy.Tests
             app.GetComponentInChildren<Veil>(true).OnOK();
         }
 
+        /// <summary>What the field's check says under it.</summary>
+        static string Error(TMP_InputField input)
+        {
+            return input.GetComponent<FieldValidation>().errorText.text;
+        }
+
         static string[] Titles(LibrarySection section)
         {
             return Enumerable.Range(0, section.list.GetRowCount())
@@ -147,6 +153,8 @@ namespace Ivy.Tests
             CategoryScreen screen = Section<CategoryScreen>();
 
             CategoryRow row = Add<CategoryRow>(screen);
+            row.OnSaveClick();
+            Assert.Equal(("This field is required!", null), (Error(row.inputName), Message()));
             row.inputName.text = "Drinks";
             row.OnSaveClick();
             Saved();
@@ -248,8 +256,13 @@ namespace Ivy.Tests
             Wait(0.5f);
             Assert.Equal("Item with this ID already exists!", Message());
             OK();
-            Assert.Single(DB.current.data.items);
             row.inputId.text = "7";
+            row.inputName.text = "";
+            row.OnSaveClick();
+            Wait(0.5f);
+            Assert.Equal(("This field is required!", null), (Error(row.inputName), Message()));
+            Assert.Single(DB.current.data.items);
+            row.inputName.text = "Tea";
             row.OnSaveClick();
             Saved();
             Assert.Equal(7, DB.current.data.items.Last().pid);
@@ -279,6 +292,10 @@ namespace Ivy.Tests
             Assert.Equal("Ann", row.nameInput.text);
             row.dropdownRole.value = (int)Operator.Role.Seller;
             row.passInput.text = "33";
+            row.nameInput.text = "";
+            row.OnSaveClick();
+            Assert.Equal(("This field is required!", null), (Error(row.nameInput), Message()));
+            row.nameInput.text = "Ann";
             row.OnSaveClick();
             Saved();
             ann = DB.current.GetRecord<Operator>(ann.id);
@@ -346,6 +363,15 @@ namespace Ivy.Tests
             Assert.Equal((128, 128, Color.blue), (shot.width, shot.height, shot.GetPixels(64, 64, 1, 1)[0]));
             item.OnSaveClick();
             Saved();
+            // The next shot is what the camera sees then.
+            ItemRow other = NewItem("Tea", 1, "2");
+            WebCamTexture.source = Png(200, 400, Color.green);
+            other.OnImageReaderClick();
+            reader.OnShootButtonClick();
+            reader.OnConfirmButtonClick();
+            WebCamTexture.source = null;
+            Assert.Equal(Color.green, other.imageIcon.sprite.texture.GetPixels(64, 64, 1, 1)[0]);
+            other.CloseField();
 
             string[] names = { DB.current.data.categories[0].img, DB.current.data.items[0].img };
             foreach (string name in names)
