@@ -314,6 +314,8 @@ namespace Ivy
                 currentSale.st = Sale.Status.Finished;
             }
             currentSale.fin = true;
+            // The payment screen may have changed the lines' discounts since the total was taken.
+            CalculateSaleVat();
             SalesLog.Add(currentSale);
             if (!success)
             {

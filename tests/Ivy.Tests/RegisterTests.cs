@@ -371,7 +371,7 @@ namespace Ivy.Tests
             foreach (string line in new[] { "ФАКТУРА", "Water 9.50 Б", "ПОЛУЧАТЕЛ: Firma OOD\nЕИК: " + Eik + "\nЗДДС №: BG" + Eik + "\nМОЛ: Ivan Petrov\nАДРЕС: Sofia 1" })
                 Assert.Contains(line, paper);
             Sale logged = Logged("sales").Single();
-            Assert.Equal(Eik, logged.eik);
+            Assert.Equal((Eik, 1.58), (logged.eik, logged.vat));
             Assert.NotEmpty(logged.invNo);
         }
 
