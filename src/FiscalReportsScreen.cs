@@ -183,8 +183,13 @@ namespace Ivy
 
 		public void IssueFMReportByNumber()
 		{
-			// The numbers come from free text through Math.GetInt. This path sends without
-			// checking fiscal.printer.
+			if (fiscal.printer == null)
+			{
+				Veil.ShowMessage("Not connected to fiscal printer!", 3f, Veil.MessageBoxButtons.OK);
+				return;
+			}
+
+			// The numbers come from free text through Math.GetInt.
 			var fmStart = Math.GetInt(fmStartNumber.text);
 			var fmEnd = Math.GetInt(fmEndNumber.text);
 

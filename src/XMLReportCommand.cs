@@ -70,9 +70,7 @@ namespace Ivy
                 // "_XML_0005.p7b". Values over 0x7FFFFFFF become negative.
                 int num = numeBytes[0] + (numeBytes[1] << 8) + (numeBytes[2] << 16) + (numeBytes[3] << 24);
 
-                // "hh" is a 12-hour clock, so two reports saved 12 hours apart within a day get
-                // the same time part.
-                filename = string.Format ("FM_{0:yyyyMMdd_hhmmss}_XML_{1:0000}.p7b", System.DateTime.Now, num);
+                filename = string.Format ("FM_{0:yyyyMMdd_HHmmss}_XML_{1:0000}.p7b", System.DateTime.Now, num);
                 receivingZ = true;
             } else if (nextLine == 0x05) {
                 sendBuffer.AddRange (new byte[] { 0x4C, 0xA7, 0xD3, 0x00 });
@@ -91,7 +89,7 @@ namespace Ivy
                 int numz = numzBytes[0] + (numzBytes[1] << 8) + (numzBytes[2] << 16) + (numzBytes[3] << 24);
                 int num = numzBytes[4] + (numzBytes[5] << 8) + (numzBytes[6] << 16) + (numzBytes[7] << 24);
 
-                filename = string.Format ("FM_{0:yyyyMMdd_hhmmss}_XML_{1:0000}_{2:0000}.p7b", System.DateTime.Now, numz, num);
+                filename = string.Format ("FM_{0:yyyyMMdd_HHmmss}_XML_{1:0000}_{2:0000}.p7b", System.DateTime.Now, numz, num);
                 receivingZ = false;
             } else if (nextLine == 0x07) {
                 sendBuffer.AddRange (new byte[] { 0x7D, 0x5C, 0xA7, 0xD3, 0x00 });

@@ -379,6 +379,9 @@ namespace Ivy.Tests
             OperatorLogin(SeedPin);
             Open("Fiscal reports");
             FiscalReportsScreen reports = Get<FiscalReportsScreen>();
+            reports.IssueFMReportByNumber();
+            Assert.Equal("Not connected to fiscal printer!", Message());
+            Veil.OnOK();
             ConnectPrinter();
             Open("Fiscal reports");
 
@@ -413,9 +416,12 @@ namespace Ivy.Tests
             Printed(() => reports.IssueFiscalReport(true));
             Printed(() => reports.IssueFiscalReport(true));
 
+            DateTime start = DateTime.Now.AddSeconds(-1);
             reports.IssueFMReport(true);
             RunUntil(() => Message() == null, 30);
             string[] files = Directory.GetFiles(Path.Combine(Application.persistentDataPath, Cloud.account), "FM_*_XML_*.p7b").OrderBy(f => f).ToArray();
+            // Named by the time of day on a 24-hour clock.
+            Assert.All(files, f => Assert.InRange(DateTime.ParseExact(Path.GetFileName(f).Substring(3, 15), "yyyyMMdd_HHmmss", null), start, DateTime.Now));
             Assert.Equal(new[] { "0001", "0002" }, files.Select(f => f.Substring(f.Length - 8, 4)));
             string xml = File.ReadAllText(files[1]);
             Assert.Contains("NrZ=\"2\"", xml);
