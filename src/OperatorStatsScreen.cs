@@ -303,7 +303,7 @@ namespace Ivy
                         var pos = 350;
 
                         // The display number is the stored index plus one.
-                        sb.Append($"Operator #{DB.current.GetRecordIndex<Operator>(row.id) + 1}");
+                        sb.Append($"Operator #{DB.current.GetRecordIndex<Operator>(operatorNew.id) + 1}");
 
                         // Export keeps everything on one line joined by "; " so each entry fits
                         // one CSV field; on screen each change gets its own line with rich text.

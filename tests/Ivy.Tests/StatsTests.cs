@@ -250,6 +250,14 @@ namespace Ivy.Tests
             Type(item.inputPriceWithVat, "11");
             item.OnSaveClick();
             RunUntil(() => Message() == null);
+            Open("Library/Operators");
+            List operators = Get<LibraryScreen>().GetComponentInChildren<OperatorScreen>().list;
+            OperatorRow anna = Enumerable.Range(0, operators.GetRowCount()).Select(i => operators.GetRow(i).GetComponent<OperatorRow>()).Single(r => r.textName.text.EndsWith("Anna"));
+            anna.OnEditClick();
+            Wait(0.5f);
+            anna.passInput.text = "7";
+            anna.OnSaveClick();
+            RunUntil(() => Message() == null);
             Scene.Find("App/UI/MainMenu/menusParent/Logout").GetComponent<MenuLogout>().OnAction();
             Login();
             RunUntil(() => TestApp.Shown<OperatorLoginScreen>());
@@ -261,10 +269,12 @@ namespace Ivy.Tests
             RunUntil(() => log.operatorLogsList.GetRowCount() > 0);
             string[] Rows(int part) => Enumerable.Range(0, log.operatorLogsList.GetRowCount())
                 .Select(i => log.operatorLogsList.GetRow(i).transform.GetChild(0).GetChild(part).GetComponent<TMP_Text>().text).ToArray();
-            Assert.Equal(new[] { "Login", "Cancel sale", "Reverse sale", "Change record", "Logout", "Login" }, Rows(2));
+            Assert.Equal(new[] { "Login", "Cancel sale", "Reverse sale", "Change record", "Change operator", "Logout", "Login" }, Rows(2));
             Assert.All(Rows(1), name => Assert.Equal("Manager", name));
             string Details(int i) => log.operatorLogsList.GetRow(i).transform.GetChild(1).GetChild(0).GetComponent<TMP_Text>().text;
             Assert.Equal((cancelled, "Item #2"), (Details(1), Details(3)));
+            // The entry names the operator who was changed, not the one who changed it.
+            Assert.StartsWith("Operator #2", Details(4));
 
             log.ShowFilter();
             StatsFilterScreen filter = Get<StatsFilterScreen>();
