@@ -39,6 +39,7 @@ namespace Ivy
         public void OnEnable()
         {
             Refresh();
+            timer = Observable.Interval(TimeSpan.FromSeconds(1)).Subscribe(_ => Refresh());
             topBar.title.text = Dictionary.Translate("Dashboard");
         }
 

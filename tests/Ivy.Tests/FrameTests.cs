@@ -69,6 +69,10 @@ namespace Ivy.Tests
             Assert.Contains("Not connected to fiscal printer!", dashboard.titles[1].text);
             Assert.StartsWith("Items: <pos=300>1</pos>\nCategories: <pos=300>1</pos>", dashboard.texts[2].text.Replace("\r", ""));
             Assert.StartsWith("Expires: <pos=300>" + DateTime.Now.AddDays(30).ToString("dd-MM-yyyy") + "</pos>", dashboard.texts[3].text);
+            // Its tiles follow a sync while it shows.
+            OtherDevice(new SaveRequest(JsonUtility.ToJson(new Category { id = "c2", name = "Food", vat = "vatGroup2" }), typeof(Category).ToString()));
+            Menu("Synchronize").GetComponent<MenuPing>().OnAction();
+            RunUntil(() => dashboard.texts[2].text.Contains("Categories: <pos=300>2</pos>"));
 
             dashboard.ShowMenuScreen(Menu("Subscription"));
             Assert.True(TestApp.Shown<SubscriptionScreen>());
