@@ -323,12 +323,13 @@ namespace Ivy {
         }
 
         // ищет несинхронизированные чеки в логе и проверяет статус при помощи команды klen
-        public void CheckSalesStatus() {
-            // Walks newest first and checks only the latest unfinished sale; once the journal settles
-            // it, Finished calls this method again, so sales are checked one by one.
+        public void CheckSalesStatus(int before = int.MaxValue) {
+            // Walks newest first and checks the latest unfinished sale older than the index before;
+            // Finished calls this method again from that sale's place, so sales are checked one by
+            // one, each once a pass.
             var salesLog = SalesLog.Load(DateTime.Now);
 
-            for(int i = salesLog.items.Count - 1; i >= 0; i--) {
+            for(int i = System.Math.Min(before, salesLog.items.Count) - 1; i >= 0; i--) {
                 Debug.Log("Check sale " + salesLog.items[i].docNo);
                 if(!salesLog.items[i].fin) {
                     CheckKlen(salesLog.items[i], salesLog);
@@ -343,9 +344,10 @@ namespace Ivy {
             // The receipt number is taken from the last dash-separated part of docNo.
             KlenReportCommand klenCmd = new KlenReportCommand(this, Math.GetInt(items[items.Length - 1]));
             klenCmd.Finished += delegate(FiscalPrinterCommand cmd) {
+                int index = salesLog.items.IndexOf(sale);
                 string path = Application.persistentDataPath + "/" + Cloud.account + "/logs/sales_" + sale.dateTime.ToString("yyyyMMdd");
                 // Other statuses leave the sale in the log, so it is checked again on the next
-                // pass.
+                // pass, and the older sales are checked in this one.
                 if(klenCmd.status == KlenReportCommand.ReceiptStatus.Canceled || klenCmd.status == KlenReportCommand.ReceiptStatus.Fiscal) {
                     Debug.Log(string.Format("klen status: {0}", klenCmd.status));
                     salesLog.items.Remove(sale);
@@ -375,9 +377,9 @@ namespace Ivy {
                     decimal total = (decimal)sale.Total;
 
                     SalesLog.Add(sale);
-
-                    CheckSalesStatus();
                 }
+
+                CheckSalesStatus(index);
             };
             klenCmd.Send();
 

@@ -123,10 +123,10 @@ namespace Ivy.Tests
         }
 
         /// <summary>The commands with this id the app sent, from its packet log.</summary>
-        static int Sent(byte command)
+        static int Sent(byte command, string parameters = "")
         {
             string log = File.ReadAllText(Path.Combine(Application.persistentDataPath, "Debug.txt"));
-            return Regex.Matches(log, @"\[BT SEND\] [0-9]+ bytes: 01 .. .. " + command.ToString("X2") + " ").Count;
+            return Regex.Matches(log, @"\[BT SEND\] [0-9]+ bytes: 01 .. .. " + command.ToString("X2") + " .*\n.{4}" + Regex.Escape(parameters)).Count;
         }
 
         [Fact]
@@ -491,6 +491,19 @@ namespace Ivy.Tests
             Wait(5);
             Assert.Equal(asked, Sent(0xC3));
             Assert.False(Logged().Single().fin);
+
+            // A second sale left the same way: the pass after it asks for the first sale too.
+            Open("Register");
+            Get<SalesScreen>().OnNewSaleClick();
+            Get<RegisterScreen>().OnRowClick(Bread);
+            Get<SalesScreen>().OnTotalButtonClick();
+            Get<PaymentScreen>().OnPrintButtonClick();
+            RunUntil(() => Paper().Split("BON FISCAL").Length == 3);
+            asked = Sent(0xC3, "R21,1,");
+            printer.Disconnect();
+            Wait(8);
+            Assert.Equal(asked + 1, Sent(0xC3, "R21,1,"));
+            Assert.Equal(2, Logged().Count(s => !s.fin));
         }
     }
 }
