@@ -88,7 +88,7 @@ namespace Ivy
             bluetoothManager.StopScan ();
             bluetoothManager.StartScan ();
             // The scan always ends itself after 10 seconds. The StopScan just above resets any
-            // scan already running.
+            // scan already running and cancels its pending timed stop.
             bluetoothManager.Invoke ("StopScan", 10);
         }
 

@@ -135,6 +135,12 @@ namespace Ivy.Tests
             LoginPaid();
             OperatorLogin(SeedPin);
             Assert.Contains("Not connected to fiscal printer!", Get<DashboardScreen>().titles[1].text);
+            // A scan started again runs its own ten seconds.
+            Open("Fiscal printer");
+            Wait(6);
+            Screen.StartScan();
+            Wait(6);
+            Assert.True(Get<BluetoothManager>().scanning);
 
             ConnectPrinter();
             Assert.Equal(("DAISY FX1200", "00:13:7B:44:89:67"), (Row(0).textName.text, Row(0).textAddress.text));
