@@ -197,7 +197,7 @@ namespace Ivy {
 			}
 
 			// When there is no client, the first stored client with the same eik is used. If none
-			// matches, sale.client stays null, which the next line dereferences.
+			// matches, sale.client stays null and only the eik is sent.
 			if (sale.client == null && sale.eik != null) {
 				foreach (Client c in DB.current.data.clients) {
 					if (c.eik.Equals(sale.eik)) {
@@ -206,7 +206,7 @@ namespace Ivy {
 					}
 				}
 			}
-			InvoiceCommand cmd = new InvoiceCommand(fiscalPrinter, sale.client, sale.eik, sale.client.vatNo);
+			InvoiceCommand cmd = new InvoiceCommand(fiscalPrinter, sale.client, sale.eik, sale.client?.vatNo);
 			cmd.Finished += (FiscalPrinterCommand command) => {
 				if (!command.success) {
 					error = FiscalError.InvoiceCommandFailed; 
@@ -311,10 +311,16 @@ namespace Ivy {
 			WriteToLog("CloseSale"); 
 			CancelTimeout();
 			CloseSaleCommand cmd = new CloseSaleCommand(fiscalPrinter);
-			// OnFinish fires whether or not the close succeeded, so callers should check error and
-			// timeout rather than assume success.
+			// OnFinish fires whether or not the close succeeded; a failed close sets error, so
+			// callers should check error and timeout rather than assume success.
 			cmd.Finished += (FiscalPrinterCommand command) => {
-				WriteToLog("success");
+				// A printer out of paper refuses the close too.
+				if (!command.success || command.errorFlags.Contains(FiscalPrinter.ErrorFlags.OutOfPaper)) {
+					error = FiscalError.CloseSaleFailed;
+					WriteToLog("error:"+command.errorCode);
+				} else {
+					WriteToLog("success");
+				}
 				OnFinish.Invoke();
 			};
 			cmd.Send();
@@ -363,7 +369,7 @@ namespace Ivy {
 				return; 
 			}
 			// The log buffer is only filled in debug mode and is cleared after each SendLog.
-			commandLog.AppendLine($"{DateTime.Now:hh:mm:ss.fff} {s}"); 
+			commandLog.AppendLine($"{DateTime.Now:HH:mm:ss.fff} {s}"); 
 		}
 		private StringBuilder commandLog = new StringBuilder();
 		public void SendLog() {

@@ -475,6 +475,17 @@ namespace Ivy.Tests
             Assert.Equal("Done!", Print());
             Assert.Equal("DY448967-0001-" + (receipt + 2).ToString("0000000"), Logged("sales").Single(s => s.fin).docNo);
             Assert.Equal(0, sales.salesList.GetRowCount());
+
+            // Paper running out at the close is a failure, not a sale.
+            RingUp("Water");
+            sales.OnTotalButtonClick();
+            int totals = Regex.Matches(Paper(), "ОБЩА СУМА").Count;
+            RunUntil(() => Message() == null);
+            Get<PaymentScreen>().OnPrintButtonClick();
+            RunUntil(() => Regex.Matches(Paper(), "ОБЩА СУМА").Count > totals);
+            Printer().PaperOut = true;
+            RunUntil(() => Message() == "CloseSaleFailed");
+            Assert.Single(Logged("sales"), s => s.fin);
         }
     }
 }
