@@ -26,11 +26,11 @@ namespace Ivy
             id = 61;
             if (Cloud.region.Equals("ro"))
             {
-                parameters = "0000," + dateTime.ToString("dd-MM-yy HH:mm:ss");
+                parameters = "0000," + dateTime.ToString("dd-MM-yy HH:mm:ss", CultureInfo.InvariantCulture);
             }
             else
             {
-                parameters = dateTime.ToString("dd-MM-yy HH:mm:ss");
+                parameters = dateTime.ToString("dd-MM-yy HH:mm:ss", CultureInfo.InvariantCulture);
             }
         }
 

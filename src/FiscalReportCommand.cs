@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace Ivy
 {
@@ -148,7 +149,7 @@ namespace Ivy
                 }
             }
             // Item names are cut to 20 characters. Example: price 1.5 is sent as "1.500".
-            parameters = $"P{vatSym}{itemIndex},{item.FinalPrice:0.000},{(item.name.Length > 20 ? item.name.Substring(0, 20) : item.name)}\r,{cat}";
+            parameters = FormattableString.Invariant($"P{vatSym}{itemIndex},{item.FinalPrice:0.000},{(item.name.Length > 20 ? item.name.Substring(0, 20) : item.name)}\r,{cat}");
         }
 
         public override void OnDataReceived(List<byte> data)
@@ -275,7 +276,7 @@ namespace Ivy
 
                 if(reverseDetails != null && reverseDetails.sale != null)
                 {
-                    var date = TimeHelper.GetDateTime(reverseDetails.sale.time).ToString("dd-MM-yy HH:mm:ss");
+                    var date = TimeHelper.GetDateTime(reverseDetails.sale.time).ToString("dd-MM-yy HH:mm:ss", CultureInfo.InvariantCulture);
                     string invNo = "";
                     if (reverseDetails.sale.docNo.Contains("-"))
                     {
@@ -351,7 +352,7 @@ namespace Ivy
                 parameters = $"P{number},{name}\t,{tagNo}";
             } else
             {
-                parameters = $"P{number},{name}\t{1:0.000},{tagNo}";
+                parameters = FormattableString.Invariant($"P{number},{name}\t{1:0.000},{tagNo}");
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace Ivy
 {
@@ -46,10 +47,10 @@ namespace Ivy
             // uses the item's stored price.
             if(saleInfo.disc != 0)
             {
-                parameters = $"{itemPid}*{saleInfo.qty:0.000}@{saleInfo.price}";
+                parameters = FormattableString.Invariant($"{itemPid}*{saleInfo.qty:0.000}@{saleInfo.price}");
             } else
             {
-                parameters = $"{itemPid}*{saleInfo.qty:0.000}";
+                parameters = FormattableString.Invariant($"{itemPid}*{saleInfo.qty:0.000}");
             }
         }
 
@@ -140,10 +141,10 @@ namespace Ivy
             // "0" and 12.5 give "\t0,12.50" and "\t012.50".
             if (Cloud.region.Equals("ro"))
             {
-                parameters = "\t" + paymentId + "," + sum.ToString("0.00");
+                parameters = "\t" + paymentId + "," + sum.ToString("0.00", CultureInfo.InvariantCulture);
             } else
             {
-                parameters = "\t" + paymentId + sum.ToString("0.00");
+                parameters = "\t" + paymentId + sum.ToString("0.00", CultureInfo.InvariantCulture);
             }
         }
 
