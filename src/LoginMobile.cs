@@ -15,10 +15,10 @@ namespace Ivy
             {
                 // When a saved server URL exists and differs from the current one, a failed
                 // request retries once at a set address; a retry only happens while Cloud.url
-                // differs from the stored URL.
+                // differs from both the stored URL and that address.
                 if(!success && !string.IsNullOrEmpty(PlayerPrefs.GetString("serverUrl", "")))
                 {
-                    if (!Cloud.url.Equals(PlayerPrefs.GetString("serverUrl", "")))
+                    if (!Cloud.url.Equals(PlayerPrefs.GetString("serverUrl", "")) && !Cloud.url.Equals("https://server.example/server.php"))
                     {
                         Cloud.url = "https://server.example/server.php";
                         Login(loginRequest, onComplete);
