@@ -41,10 +41,10 @@ namespace Ivy
                 Log = new SalesLog();
             }
             // Removes only the last entry with the same docNo, so re-recording a sale replaces it
-            // instead of duplicating it.
+            // instead of duplicating it; a sale without a docNo is always added.
             for (var i = Log.items.Count - 1; i >= 0; i--)
             {
-                if (Log.items[i].docNo.Equals(sale.docNo))
+                if (!string.IsNullOrEmpty(sale.docNo) && Log.items[i].docNo.Equals(sale.docNo))
                 {
                     Log.items.RemoveAt(i);
                     break;
