@@ -166,8 +166,8 @@ namespace Ivy
         {
             List<T> list = GetList<T>();
             if (list == null) return null;
-            if (startIndex >= list.Count) startIndex = list.Count - 1;
-            int endIndex = startIndex + count;
+            if (startIndex >= list.Count) startIndex = list.Count;
+            int endIndex = startIndex + count - 1;
             if (count <= 0) endIndex = list.Count - 1;
             else if (endIndex >= list.Count) endIndex = list.Count - 1;
             List<T> subList = new List<T>();

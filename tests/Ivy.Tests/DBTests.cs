@@ -60,9 +60,11 @@ namespace Ivy.Tests
             for (int i = 0; i < 5; i++) db.SetRecord<Item>(NewItem("i" + i, "Item " + i));
 
             Assert.Equal(5, db.GetRecords<Item>(0, 0).Count);
-            Assert.Equal(new[] { "i1", "i2", "i3" }, db.GetRecords<Item>(1, 2).ConvertAll(i => i.id));
+            Assert.Equal(new[] { "i1", "i2" }, db.GetRecords<Item>(1, 2).ConvertAll(i => i.id));
             Assert.Equal(new[] { "i3", "i4" }, db.GetRecords<Item>(3, 10).ConvertAll(i => i.id));
-            Assert.Equal(new[] { "i4" }, db.GetRecords<Item>(9, 1).ConvertAll(i => i.id));
+            // The page after the last one is empty.
+            Assert.Empty(db.GetRecords<Item>(5, 2));
+            Assert.Empty(db.GetRecords<Item>(9, 0));
             // The returned list is a copy: changing it leaves the store as it was.
             db.GetRecords<Item>().Clear();
             Assert.Equal(5, db.data.items.Count);
