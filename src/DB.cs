@@ -189,7 +189,7 @@ namespace Ivy
             List<T> list = GetRecords<T>(0, 0);
             foreach (T i in list)
             {
-                if (i.GetType().GetField(fieldName).GetValue(i).ToString().Equals(value))
+                if (i.GetType().GetField(fieldName).GetValue(i)?.ToString().Equals(value) == true)
                     return i;
             }
 
