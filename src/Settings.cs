@@ -62,8 +62,8 @@ namespace Ivy
         }
 
         /// <summary>
-        /// Never returns null. An unknown key is added with an empty value, so the defaultValue
-        /// branches in the getters never run.
+        /// Returns null for an unknown key, so the getters give their defaultValue; the setters
+        /// add the key.
         /// </summary>
         protected Option GetOption(string key)
         {
@@ -74,7 +74,7 @@ namespace Ivy
                     return i;
                 }
             }
-            return AddOption(key);
+            return null;
         }
 
         protected Option AddOption(string key)
@@ -89,28 +89,28 @@ namespace Ivy
         /// </summary>
         public void Set(string key, string value)
         {
-            Option o = GetOption(key);
+            Option o = GetOption(key) ?? AddOption(key);
             o.value = value;
             Save();
         }
 
         public void Set(string key, int value)
         {
-            Option o = GetOption(key);
+            Option o = GetOption(key) ?? AddOption(key);
             o.value = value.ToString();
             Save();
         }
 
         public void Set(string key, double value)
         {
-            Option o = GetOption(key);
+            Option o = GetOption(key) ?? AddOption(key);
             o.value = value.ToString();
             Save();
         }
 
         public void Set(string key, bool value)
         {
-            Option o = GetOption(key);
+            Option o = GetOption(key) ?? AddOption(key);
             o.value = value ? "1" : "0";
             Save();
         }
@@ -120,8 +120,6 @@ namespace Ivy
         /// </summary>
         public string GetString(string key, string defaultValue = "")
         {
-            // For a new key the option already exists with an empty value, so the parsing helpers
-            // receive an empty string.
             Option option = GetOption(key);
             if (option != null)
             {

@@ -38,6 +38,8 @@ namespace Ivy.Tests
             SignUp();
             RunUntil(() => TestApp.Shown<LoginScreen>());
             LoginScreen login = Get<LoginScreen>();
+            // Remember login is on until the user turns it off.
+            Assert.True(login.toggleRemember.isOn);
 
             Login(User, "wrong");
             Assert.True(login.textStatus.enabled);
