@@ -312,7 +312,8 @@ namespace Ivy {
 
         /// <summary>
         /// Relinks the copy from DB.current instead of reusing the original's references. The
-        /// measure unit follows the same per-region rule as FixLinks.
+        /// measure unit follows the same per-region rule as FixLinks; where the category or unit
+        /// gives no link, the first VAT group or unit is taken.
         /// </summary>
         public Item Clone<T>()
         {
@@ -326,7 +327,7 @@ namespace Ivy {
             {
                 List<VatGroup> vats = DB.current.GetRecords<VatGroup>();
                 if(vats.Count > 0) clone.vatGroup = vats[0];
-                clone.vatGroup = null;
+                else clone.vatGroup = null;
             }
 
             if (Cloud.region.Equals("ro"))
@@ -339,7 +340,7 @@ namespace Ivy {
                 {
                     List<Unit> ms = DB.current.GetRecords<Unit>();
                     if (ms.Count > 0) clone.measureUnit = ms[0];
-                    clone.measureUnit = null;
+                    else clone.measureUnit = null;
                 }
             }
             else 
@@ -352,7 +353,7 @@ namespace Ivy {
                 {
                     List<Unit> ms = DB.current.GetRecords<Unit>();
                     if (ms.Count > 0) clone.measureUnit = ms[0];
-                    clone.measureUnit = null;
+                    else clone.measureUnit = null;
                 }
             }
             return clone;
