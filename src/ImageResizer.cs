@@ -42,7 +42,7 @@ namespace Ivy
 			{
 				if ((w < 1 && c < 1) || (w >= 1 && c >= 1))
 				{
-					if (c >= w)
+					if (c < w)
 						percent = (float)width / (float)tex.width * 100f;
 					else
 						percent = (float)height / (float)tex.height * 100f;
