@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using UnityEngine;
 
 namespace Ivy {
@@ -16,7 +17,7 @@ namespace Ivy {
 
         public static double GetDouble(string text, double defaultValue = 0d) {
             double num = 0;
-            if(double.TryParse(text, out num)) {
+            if(double.TryParse(text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out num)) {
                 return num;
             }
             return defaultValue;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 
 namespace Ivy
@@ -104,7 +105,7 @@ namespace Ivy
         public void Set(string key, double value)
         {
             Option o = GetOption(key) ?? AddOption(key);
-            o.value = value.ToString();
+            o.value = value.ToString(CultureInfo.InvariantCulture);
             Save();
         }
 
