@@ -80,7 +80,7 @@ namespace Ivy {
                         image.preserveAspect = true;
                         image.color = Color.white;
                     } else {
-                        texture = null;
+                        Object.Destroy(texture);
                         image.sprite = null;
                         image.color = Color.clear;
                     }

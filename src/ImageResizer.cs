@@ -77,6 +77,7 @@ namespace Ivy
 					startX = (int)((result.width - width) * 0.5f);
 					cropped2.SetPixels(0, 0, width, height, result.GetPixels(startX, 0, width, height));
 					cropped2.Apply();
+					Object.Destroy(result);
 					return cropped2;
 				}
 				else if (result.height > height)
@@ -85,6 +86,7 @@ namespace Ivy
 					startY = (int)((result.height - height) * 0.5f);
 					cropped2.SetPixels(0, 0, width, height, result.GetPixels(0, startY, width, height));
 					cropped2.Apply();
+					Object.Destroy(result);
 					return cropped2;
 				}
 			}
