@@ -14,7 +14,10 @@ namespace Ivy {
                 CloudResponse response = null;
 
                 if(success) {
-                    response = JsonUtility.FromJson<CloudResponse>(result);
+                    try {
+                        response = JsonUtility.FromJson<CloudResponse>(result);
+                    } catch(System.Exception) {
+                    }
                 }
 
                 if(response != null) {
