@@ -106,7 +106,7 @@ namespace Ivy
             // Items not counted in whole units start at zero so the row opens its editor for the
             // amount.
             soldItem.qty = item.measureUnit.inT ? 1 : 0;
-            soldItem.vat = item.vatGroup.vat;
+            soldItem.vat = item.vatGroup != null ? item.vatGroup.vat : 0;
             currentSale.data.Add(soldItem);
             if (showInUI)
             {
