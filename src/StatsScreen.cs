@@ -353,8 +353,9 @@ namespace Ivy
                         if (!itemRows.ContainsKey(saleItem.item))
                         {
                             // The item name is read once, when the item first appears; later sales
-                            // only add to its quantity and amount.
-                            itemRows.Add(saleItem.item, new StatsItemRow { id = saleItem.item, name = DB.current.GetRecord<Item>(saleItem.item).name, quantity = 0, amount = 0 });
+                            // only add to its quantity and amount. An item deleted since keeps the
+                            // name it was sold under.
+                            itemRows.Add(saleItem.item, new StatsItemRow { id = saleItem.item, name = DB.current.GetRecord<Item>(saleItem.item)?.name ?? saleItem.itemN, quantity = 0, amount = 0 });
                         }
 
                         StatsItemRow row2 = itemRows[saleItem.item];
@@ -426,8 +427,8 @@ namespace Ivy
 
                 // quantity
                 text = go.transform.GetChild(0).GetChild(1).GetComponent<TextMeshProUGUI>();
-                Unit unit = DB.current.GetRecord<Unit>(DB.current.GetRecord<Item>(row.id).unit);
-                text.text = string.Format("{0} {1}", row.quantity.ToString("0.000"), unit.name);
+                Unit unit = DB.current.GetRecord<Unit>(DB.current.GetRecord<Item>(row.id)?.unit);
+                text.text = string.Format("{0} {1}", row.quantity.ToString("0.000"), unit?.name);
 
                 // amount
                 text = go.transform.GetChild(0).GetChild(2).GetComponent<TextMeshProUGUI>();

@@ -90,6 +90,14 @@ namespace Ivy.Tests
             Assert.Equal("Total: 28.80 лв", Stats.labelTotal.text);
             csv = Export(Stats.ExportSales);
             Assert.Contains("1,Cola,2.000,бр.,4.80", csv);
+
+            // An item deleted since is listed under the name it was sold as.
+            OtherDevice(new DBDeleteRequest(JsonUtility.ToJson(DB.current.GetRecord<Item>("cola")), typeof(Item).ToString()));
+            Scene.Find("App/UI/MainMenu/menusParent/Synchronize").GetComponent<MenuPing>().OnAction();
+            RunUntil(() => DB.current.GetRecord<Item>("cola") == null && Message() == null);
+            Filter(f => f.filterTypeDropdown.value = (int)StatsFilterScreen.StatsFilterType.Sales);
+            Filter(f => f.filterTypeDropdown.value = (int)StatsFilterScreen.StatsFilterType.Items);
+            Assert.Equal(new[] { "Cola", "2.000 " }, new[] { 0, 1 }.Select(i => Text(Stats.salesList.GetRow(0), i)));
         }
 
         [Fact]
