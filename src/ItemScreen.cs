@@ -132,9 +132,9 @@ namespace Ivy
             }
             catch(System.Exception e)
             {
-                // On an exception only the message is logged and the veil is not hidden, so the
-                // "Importing..." message stays on screen.
+                // The message replaces "Importing...", so the user learns the import failed.
                 UnityEngine.Debug.Log(e.Message);
+                Veil.ShowMessage("Import failed!", 0f, Veil.MessageBoxButtons.OK);
             }
             
         }

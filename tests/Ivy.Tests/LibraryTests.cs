@@ -421,6 +421,14 @@ namespace Ivy.Tests
                 DB.current.data.items.Select(i => (i.name, i.price, i.category.name)));
             Assert.Contains("\"name\":\"Hot drinks\"", server.Dataset(User));
             Assert.Equal(new[] { "101\nCola", "102\nTea" }, Titles(screen));
+            OK();
+            // A file another program holds open can't be read: the import says so.
+            using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                StandaloneFileBrowser.Enqueue(file);
+                screen.ImportItems();
+            }
+            Assert.Equal("Import failed!", Message());
 
             OpenMenu("Library", "Categories");
             StandaloneFileBrowser.Enqueue(folder);
