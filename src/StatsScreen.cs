@@ -572,7 +572,10 @@ namespace Ivy
         public void CloseAllDetails()
         {
             for (int i = 0; i < salesList.GetRowCount(); i++)
+            {
                 salesList.GetRow(i).GetComponent<RectTransform>().sizeDelta = new Vector2(0, 100);
+                salesList.GetRow(i).GetComponentInChildren<BaseList>().Clear();
+            }
         }
 
         public void OnTypeDropdownChange()

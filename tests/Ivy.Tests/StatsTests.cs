@@ -70,6 +70,10 @@ namespace Ivy.Tests
             Assert.Equal(new[] { "Cheese", "1.000 бр.\n14.00 лв", "14.00 лв" },
                 Enumerable.Range(0, 3).Select(i => details.GetRow(1).transform.GetChild(i).GetComponent<TMP_Text>().text.Replace("  ", " ")));
             Assert.Equal(280, row.GetComponent<RectTransform>().sizeDelta.y);
+            // Another sale's details close these; opened again, they list the sale once.
+            Stats.OnEditClick(Stats.salesList.GetRow(0).transform);
+            Stats.OnEditClick(row.transform);
+            Assert.Equal(3, details.GetRowCount());
 
             GraphScreen graph = Get<GraphScreen>();
             Assert.Equal(new[] { "0:00", "6:00", "12:00", "18:00", "" }, graph.textX.Select(t => t.text));
