@@ -114,7 +114,8 @@ namespace Ivy
                 }
                 startTime = Time.time;
                 // Ticks every 0.05 s; with the 0.4 s duration that gives about 8 frames. Calling
-                // Init again does not dispose the earlier timer.
+                // Init again first disposes the earlier timer.
+                timer?.Dispose();
                 timer = Observable.Interval(TimeSpan.FromSeconds(0.05f)).Subscribe(_ => { Animate(); });
             }
 

@@ -151,6 +151,12 @@ namespace Ivy.Tests
             Assert.Equal("1.000 бр.", Text(Stats.salesList.GetRow(0), 1));
             Stats.dropdownGraphType.value = 1;
             Assert.Equal(1, Get<Graph>().lines[0].values.Sum());
+            // Drawn again at once, the line animates once and is then left alone.
+            LineRenderer line = Get<Graph>().lines[0].lineRenderer;
+            Wait(0.5f);
+            line.positionCount = 0;
+            Wait(0.1f);
+            Assert.Equal(0, line.positionCount);
 
             // From the 1st of last month (the calendar moved a month back) to today: a point a day.
             Filter(f =>
