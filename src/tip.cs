@@ -25,6 +25,8 @@ namespace Ivy
 
     public void Hide (GameObject go)
     {
+      // A tip hidden within 0.1 s of Show must not come back.
+      CancelInvoke ("ResetParent");
       gameObject.SetActive (false);
     }
   }

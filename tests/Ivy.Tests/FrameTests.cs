@@ -316,6 +316,22 @@ namespace Ivy.Tests
         }
 
         [Fact]
+        public void ATipShowsAMomentAfterItIsAskedAndOneHiddenBeforeThenStaysHidden()
+        {
+            Start();
+            Tip tip = Get<Tip>();
+            GameObject button = Get<LicenseScreen>().gameObject;
+            tip.Show(button, "Help");
+            Wait(0.2f);
+            Assert.True(tip.gameObject.activeSelf);
+            tip.Hide(button);
+            tip.Show(button, "Help");
+            tip.Hide(button);
+            Wait(0.2f);
+            Assert.False(tip.gameObject.activeSelf);
+        }
+
+        [Fact]
         public void AnOfferedUpdateIsAskedAndAcceptedDownloadsTheSetup()
         {
             byte[] setup = { 77, 90, 1, 2, 3 };
