@@ -38,8 +38,8 @@ namespace Ivy
             {
                 // GetComponentInParent starts from the parent itself, so any active enclosing
                 // Screen takes over this input, and its child search also reaches this Screen's
-                // fields.
-                var parent = transform.parent.GetComponentInParent<Ivy.Screen>();
+                // fields. A Screen on a root object has no parent and handles it itself.
+                var parent = transform.parent?.GetComponentInParent<Ivy.Screen>();
                 if (parent != null && parent.gameObject.activeSelf)
                 {
                     //If the game object have "Screen" parent
