@@ -229,9 +229,8 @@ namespace Ivy
                     else
                     {
                         fieldValues[j] = field.GetValue(record).ToString();
-                        j++;
                     }
-                    
+                    j++;
                 }
 
                 records.Add(string.Format(displayFormat, fieldValues));
