@@ -318,7 +318,7 @@ namespace Ivy
 			double.TryParse(inputPriceWithVat.text, out double val);
 			// The price with VAT is rounded to 2 decimals: 12.345 becomes 12.35 (banker's rounding
 			// gives 12.34). The other values are derived from it by Item.
-			item.PriceWithVat = System.Math.Round(val, 2);
+			item.PriceWithVat = Math.Round(val, 2);
 
 			Refresh();
 		}
