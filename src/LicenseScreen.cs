@@ -199,6 +199,7 @@ namespace Ivy
                     callback.Invoke("");
                 }
             }
+            www.Dispose();
         }
 
         public void OnCloseButtonClick()
