@@ -29,8 +29,9 @@ namespace Ivy
         {
             foreach (var line in lines)
             {
-                // Each Line owns its cloned GameObject, so destroying it here is the only cleanup;
+                // Each Line owns its cloned GameObject and its animation timer, so both end here;
                 // the list itself is emptied afterwards.
+                line.timer?.Dispose();
                 Destroy(line.lineRenderer.gameObject);
             }
             lines.Clear();
@@ -63,7 +64,7 @@ namespace Ivy
             protected double[] oldValues;
             protected static float duration = 0.4f;
             protected float startTime;
-            protected IDisposable timer;
+            public IDisposable timer;
             public double maxY;
             /// <summary>
             /// Clones the template line under the same parent, so the copy is drawn by the same
