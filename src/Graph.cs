@@ -139,15 +139,15 @@ namespace Ivy
                     if (Time.time - startTime >= duration)
                     {
                         // X spreads points evenly across 0..10 and Y is normalised to 0..10, e.g.
-                        // 10 points put index 3 at x = 3.33. A single point divides by zero on X.
-                        positions[i] = new Vector3((float)i / (float)(values.Length - 1) * 10f, maxY == 0 ? 0 : (float)(values[i] / maxY) * 10, 0);
+                        // 10 points put index 3 at x = 3.33. A single point sits at x = 0.
+                        positions[i] = new Vector3((float)i / System.Math.Max(1, values.Length - 1) * 10f, maxY == 0 ? 0 : (float)(values[i] / maxY) * 10, 0);
                     }
                     else
                     {
                         // Linear interpolation: halfway through (0.2 s) a value going from 2 to 6
                         // is drawn at 4.
                         double val = ((values[i] - oldValues[i]) * (Time.time - startTime) / duration) + oldValues[i];
-                        positions[i] = new Vector3((float)i / (float)(values.Length - 1) * 10f, maxY == 0 ? 0 : (float)(val / maxY) * 10, 0);
+                        positions[i] = new Vector3((float)i / System.Math.Max(1, values.Length - 1) * 10f, maxY == 0 ? 0 : (float)(val / maxY) * 10, 0);
                     }
                 }
                 lineRenderer.positionCount = positions.Length;
