@@ -141,9 +141,10 @@ namespace Ivy
 
 			foreach (FileInfo f in info)
 			{
-				// The match is on the text anywhere in the name, not only the extension:
-				// "png_notes.txt" is also listed.
-				if (f.Name.Contains("jpg") || f.Name.Contains("jpeg") || f.Name.Contains("png") || f.Name.Contains("bmp"))
+				// The match is on the extension, in any case: "photo.JPG" is listed, "png_notes.txt"
+				// is not.
+				string extension = f.Extension.ToLower();
+				if (extension == ".jpg" || extension == ".jpeg" || extension == ".png" || extension == ".bmp")
 				{
 					filePaths.Add(f);
 				}
