@@ -103,8 +103,8 @@ namespace Ivy
 
             numpad.Show(saleInfo);
 
-            // These listeners are added on every open and never removed here, so they pile up on
-            // the shared numpad.
+            // These listeners are added on every open; Numpad.Hide drops them on every close, so
+            // the shared numpad holds only the open row's.
             numpad.OnRefresh.AddListener(() => Refresh());
             numpad.OnHide.AddListener(() =>
             {
