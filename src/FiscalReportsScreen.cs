@@ -148,8 +148,8 @@ namespace Ivy
 			{
 				Veil.ShowMessage("Generating XML reports...");
 
-				var asdf = new GetReportTextCommand(fiscal.printer);
-				asdf.Finished += delegate (FiscalPrinterCommand command)
+				var reportTextCmd = new GetReportTextCommand(fiscal.printer);
+				reportTextCmd.Finished += delegate (FiscalPrinterCommand command)
 				{
 					// The XML command starts only after GetReportTextCommand has finished, and
 					// receivingXmlReport is set just before it is sent.
@@ -167,7 +167,7 @@ namespace Ivy
 					cmd.Send();
 				};
 
-				asdf.Send();
+				reportTextCmd.Send();
 
 				return;
 			}
