@@ -16,12 +16,12 @@ namespace Ivy
 
             // Checks that the printer is compatible, then binds this device to its serial. The
             // callback always gets false on any refusal.
-            DiagnosticInfoCommand diagnostiCmd = new DiagnosticInfoCommand (fiscalPrinter, true);
-            diagnostiCmd.Finished += (cmd) => {
-                diagnostiCmd = cmd as DiagnosticInfoCommand;
+            DiagnosticInfoCommand diagnosticCmd = new DiagnosticInfoCommand (fiscalPrinter, true);
+            diagnosticCmd.Finished += (cmd) => {
+                diagnosticCmd = cmd as DiagnosticInfoCommand;
                 // An empty serial from the diagnostic reply means the printer is treated as
                 // unsupported.
-                if (string.IsNullOrEmpty (diagnostiCmd.serialNo)) {
+                if (string.IsNullOrEmpty (diagnosticCmd.serialNo)) {
                     Veil.ShowMessage("The printer is not compatible!", 0, Veil.MessageBoxButtons.OK);
                     if(callback != null) {
                         callback (false);
@@ -30,21 +30,21 @@ namespace Ivy
                 }
                 // A receipt left open is cancelled first. This command is sent without waiting for
                 // its reply.
-                if (diagnostiCmd.isReceiptOpen) {
-                    CancelSaleCommand cancelCmd1 = new CancelSaleCommand (fiscalPrinter);
-                    cancelCmd1.Send ();
+                if (diagnosticCmd.isReceiptOpen) {
+                    CancelSaleCommand cancelCmd = new CancelSaleCommand (fiscalPrinter);
+                    cancelCmd.Send ();
                 }
                 // The first connection binds the device to the printer serial, after the user
                 // agrees and the server accepts.
                 if(string.IsNullOrEmpty(deviceManager.data.fiscalInfo.serial)) {
                     Veil.ShowMessage("Are you sure you want to lock your device to this fiscal printer?", 0, Veil.MessageBoxButtons.YesNo, (bool confirm) => {
                         if (confirm) {
-                            SendPrinterSerial (diagnostiCmd.serialNo, (bool success, string msg) => {
+                            SendPrinterSerial (diagnosticCmd.serialNo, (bool success, string msg) => {
 	                            if (success) {
 	                                fiscalPrinter.info = new FiscalPrinter.Info ();
-	                                fiscalPrinter.info.serial = diagnostiCmd.serialNo;
-	                                fiscalPrinter.info.memory = diagnostiCmd.fiscalMem;
-	                                fiscalPrinter.info.region = (FiscalPrinter.Region)diagnostiCmd.country;
+	                                fiscalPrinter.info.serial = diagnosticCmd.serialNo;
+	                                fiscalPrinter.info.memory = diagnosticCmd.fiscalMem;
+	                                fiscalPrinter.info.region = (FiscalPrinter.Region)diagnosticCmd.country;
 	                                fiscalPrinter.info.mac = fiscalPrinter.device.address;
 	                                // Falls back to a default name when the Bluetooth device
 	                                // reports none.
@@ -73,7 +73,7 @@ namespace Ivy
                 } else {
                     // Once a serial is stored, every other printer is refused. Name, MAC and
                     // memory are then refreshed from the matching printer.
-                    if (!diagnostiCmd.serialNo.Equals (deviceManager.data.fiscalInfo.serial)) {
+                    if (!diagnosticCmd.serialNo.Equals (deviceManager.data.fiscalInfo.serial)) {
                         Veil.ShowMessage("Your device is locked to another fiscal printer!", 6, Veil.MessageBoxButtons.OK);
                         if(callback != null) {
                             callback (false);
@@ -83,35 +83,33 @@ namespace Ivy
 
                     deviceManager.data.fiscalInfo.name = fiscalPrinter.device.name;
                     deviceManager.data.fiscalInfo.mac = fiscalPrinter.device.address;
-                    deviceManager.data.fiscalInfo.memory = diagnostiCmd.fiscalMem;
+                    deviceManager.data.fiscalInfo.memory = diagnosticCmd.fiscalMem;
                     fiscalPrinter.info = deviceManager.data.fiscalInfo;
 
                     GetVatRates (callback);
                 }
             };
-            diagnostiCmd.Send ();
+            diagnosticCmd.Send ();
         }
 
         protected void FixInvoiceRange ()
         {
-            GetReportTextCommand c1 = new GetReportTextCommand(fiscalPrinter);
-            c1.Finished += (cmd) => {
+            GetReportTextCommand reportTextCmd = new GetReportTextCommand(fiscalPrinter);
+            reportTextCmd.Finished += (cmd) => {
 
             };
-            c1.Send();
+            reportTextCmd.Send();
 
             // The invoice range is written only when the printer reports it as not yet set.
             // lineNumbers[0] is the start and [1] is the end.
             SystemParametersCommand sysParameters = new SystemParametersCommand (fiscalPrinter);
             sysParameters.Finished += (cmd) => {
                 if (!sysParameters.areSet) {
-                    SystemParamsCommand sysCmd1 = new SystemParamsCommand (fiscalPrinter);
+                    SystemParamsCommand invoiceStartCmd = new SystemParamsCommand (fiscalPrinter);
+                    invoiceStartCmd.SetInvoiceStart (sysParameters.lineNumbers[0]);
 
-                    SystemParamsCommand sysCmd2 = new SystemParamsCommand (fiscalPrinter);
-                    sysCmd2.SetInvoiceStart (sysParameters.lineNumbers[0]);
-
-                    SystemParamsCommand sysCmd3 = new SystemParamsCommand (fiscalPrinter);
-                    sysCmd3.SetInvoiceEnd (sysParameters.lineNumbers[1]);
+                    SystemParamsCommand invoiceEndCmd = new SystemParamsCommand (fiscalPrinter);
+                    invoiceEndCmd.SetInvoiceEnd (sysParameters.lineNumbers[1]);
                 }
             };
             sysParameters.Send ();
