@@ -35,13 +35,13 @@ namespace Ivy
 		/// </summary>
 		public void Sync(Action<bool> callback, bool resync = false)
 		{
-			SyncCategories((bool success) =>
+			SyncCategories((bool categoriesSynced) =>
 			{
 				fiscal.printer.info.departmentsSynced = true;
 				deviceManager.Save();
-				SyncUnits((bool success3) =>
+				SyncUnits((bool unitsSynced) =>
 				{
-					if (!success3)
+					if (!unitsSynced)
 					{
 						Veil.ShowMessage("Cannot synchronize with printer!", 5f, Veil.MessageBoxButtons.OK);
 						if (callback != null)
@@ -49,15 +49,15 @@ namespace Ivy
 						return;
 					}
 
-					SyncItems((bool success2) =>
+					SyncItems((bool itemsSynced) =>
 					   {
-						   if (!success2)
+						   if (!itemsSynced)
 							   Veil.ShowMessage("Cannot synchronize with printer!", 5f, Veil.MessageBoxButtons.OK);
 						   else
 							   Veil.Hide(1f);
 
 						   if (callback != null)
-							   callback(success2);
+							   callback(itemsSynced);
 					   });
 				});
 			});
@@ -194,7 +194,7 @@ namespace Ivy
 			}
 
 			var cmd = new ItemSyncCommand(fiscal.printer, item, index);
-			cmd.Finished += (FiscalPrinterCommand.OnFinished)delegate (FiscalPrinterCommand command)
+			cmd.Finished += delegate (FiscalPrinterCommand command)
 		   {
 			   var syncCommand = command as ItemSyncCommand;
 
@@ -203,7 +203,7 @@ namespace Ivy
 				   SetSync(item);
 
 				   if (callback != null)
-					   callback((int)syncCommand.index, item, syncCommand.synced);
+					   callback(syncCommand.index, item, syncCommand.synced);
 			   }
 			   else
 			   {
@@ -214,13 +214,13 @@ namespace Ivy
 					   Veil.ShowMessage("Value is out of range!", 0, Veil.MessageBoxButtons.OK, delegate (bool confirm)
 						{
 							if (callback != null)
-								callback((int)syncCommand.index, item, syncCommand.synced);
+								callback(syncCommand.index, item, syncCommand.synced);
 						});
 				   }
 				   else
 				   {
 					   if (callback != null)
-						   callback((int)syncCommand.index, item, syncCommand.synced);
+						   callback(syncCommand.index, item, syncCommand.synced);
 				   }
 			   }
 		   };
@@ -240,10 +240,10 @@ namespace Ivy
 			Debug.Log(category.vatGroup);
 			// With no unit set, department measure unit 1 is used; otherwise the linked unit's
 			// Index.
-			var cmd = new Ivy.DepartmentCommand(fiscal.printer, index, category.name, category.vatGroup.name, string.IsNullOrEmpty(category.unit) ? 1 : category.measureUnit.Index);
-			cmd.Finished += (FiscalPrinterCommand.OnFinished)delegate (FiscalPrinterCommand command)
+			var cmd = new DepartmentCommand(fiscal.printer, index, category.name, category.vatGroup.name, string.IsNullOrEmpty(category.unit) ? 1 : category.measureUnit.Index);
+			cmd.Finished += delegate (FiscalPrinterCommand command)
 		   {
-			   var syncCommand = command as Ivy.DepartmentCommand;
+			   var syncCommand = command as DepartmentCommand;
 
 			   if (syncCommand.synced)
 				   SetSync(category);
@@ -272,7 +272,7 @@ namespace Ivy
 			}
 
 			var cmd = new UnitSyncCommand(fiscal.printer, unit, index);
-			cmd.Finished += (FiscalPrinterCommand.OnFinished)delegate (FiscalPrinterCommand command)
+			cmd.Finished += delegate (FiscalPrinterCommand command)
 		   {
 			   var syncCommand = command as UnitSyncCommand;
 
@@ -280,7 +280,7 @@ namespace Ivy
 				   SetSync(unit);
 
 			   if (callback != null)
-				   callback((int)syncCommand.index, unit, syncCommand.synced);
+				   callback(syncCommand.index, unit, syncCommand.synced);
 		   };
 			cmd.Send();
 		}
