@@ -41,7 +41,7 @@ namespace Ivy
             }).AddTo (this);
         }
 
-        #region Device Interraction
+        #region Device Interaction
         public void Init ()
         {
             string name = deviceManager.data.fiscalInfo.name;

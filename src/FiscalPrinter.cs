@@ -395,7 +395,7 @@ namespace Ivy {
             if (statusByteIndex == 0)
                 return;
             byte[] statusBytes = data.GetRange(statusByteIndex, 6).ToArray();
-            BitArray bits = new System.Collections.BitArray(statusBytes);
+            BitArray bits = new BitArray(statusBytes);
             // The fourth status byte minus 0x80 is the command's error code.
             command.errorCode = (byte)(statusBytes[3] - 0x80); 
             if(command.errorCode != 0) {

@@ -255,9 +255,9 @@ namespace Ivy {
 			if (sale.st == Sale.Status.Reversed) {
 				// A reversal always posts the whole total under the first payment code, whatever
 				// the split in sale.pay.
-				cmd = new TotalSumCommand(fiscalPrinter, paymentCodes[0].ToString(), sale.total);
+				cmd = new TotalSumCommand(fiscalPrinter, paymentCodes[0], sale.total);
 			} else {
-				cmd = new TotalSumCommand(fiscalPrinter, paymentCodes[totalIndex].ToString(), sale.pay[totalIndex]);
+				cmd = new TotalSumCommand(fiscalPrinter, paymentCodes[totalIndex], sale.pay[totalIndex]);
 			}
 			cmd.Finished += (FiscalPrinterCommand command) => {
 				if (!command.success) {

@@ -194,17 +194,17 @@ namespace Ivy
         {
             status = ReceiptStatus.Other;
 
-            if (data.ToString().Contains("АНУЛИРАН БОН"))
+            if (data.Contains("АНУЛИРАН БОН"))
             {
                 status = ReceiptStatus.Canceled;
             }
             else
-            if (data.ToString().Contains("ФИСКАЛЕН БОН"))
+            if (data.Contains("ФИСКАЛЕН БОН"))
             {
                 status = ReceiptStatus.Fiscal;
             }
             else
-            if (data.ToString().StartsWith("E"))
+            if (data.StartsWith("E"))
             {
                 status = ReceiptStatus.None;
             }
@@ -280,10 +280,10 @@ namespace Ivy
                     string invNo = "";
                     if (reverseDetails.sale.docNo.Contains("-"))
                     {
-                        string[] docNoYear = reverseDetails.sale.docNo.Split('-');
+                        string[] docNoParts = reverseDetails.sale.docNo.Split('-');
                         // Index 2 needs a docNo with at least two dashes. With only one, this
                         // throws.
-                        invNo = docNoYear[2];
+                        invNo = docNoParts[2];
                     }
                     if (!string.IsNullOrEmpty(reverseDetails.sale.invNo))
                     {
