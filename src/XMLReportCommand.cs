@@ -28,7 +28,7 @@ namespace Ivy
             parameters = string.Format ("{0:ddMMyy},{1:ddMMyy},SignRep", startDate, endDate);
         }
 
-        public override void OnDataReceived (System.Collections.Generic.List<byte> data)
+        public override void OnDataReceived (List<byte> data)
         {
             base.OnDataReceived (data);
         }
@@ -38,26 +38,26 @@ namespace Ivy
             // A frame is handled only once a 0x7E start byte and a 0x00 0x7C terminator are both
             // buffered. Until then the call returns and the buffer is left untouched, so a partial
             // frame waits for more bytes.
-            if (receiveBuffer.IndexOf (0x7E) < 0 || FiscalPrinterCommand.IndexOf (receiveBuffer, new byte[] { 0x00, 0x7C }) == -1) return;
+            if (receiveBuffer.IndexOf (0x7E) < 0 || IndexOf (receiveBuffer, new byte[] { 0x00, 0x7C }) == -1) return;
 
             List<byte> sendBuffer = new List<byte> ();
 
-            int s = receiveBuffer.IndexOf (0x7E);
-            byte nextLine = receiveBuffer[s + 1];
+            int frameStart = receiveBuffer.IndexOf (0x7E);
+            byte frameType = receiveBuffer[frameStart + 1];
             sendBuffer.Add (0x7E);
             // The reply echoes the frame type plus 0x10, so type 0x01 is answered with 0x11.
-            sendBuffer.Add ((byte)(0x10 + receiveBuffer[s + 1]));
+            sendBuffer.Add ((byte)(0x10 + receiveBuffer[frameStart + 1]));
             sendBuffer.AddRange (new byte[] { 0x00, 0x00, 0x00, 0x00 });
 
-            if (nextLine == 0x01) {
+            if (frameType == 0x01) {
                 sendBuffer.AddRange (new byte[] { 0x00, 0x00, 0x19, 0x03 });
 
                 // Payload starts 10 bytes after 0x7E and ends just before the first 0x00 0x7C.
                 // Payload bytes that happen to be 0x00 0x7C would cut the frame short.
                 int start = receiveBuffer.IndexOf (0x7E) + 10;
-                int l = FiscalPrinterCommand.IndexOf (receiveBuffer, new byte[] { 0x00, 0x7C }) - start;
-                reportData.AddRange (receiveBuffer.GetRange (start, l));
-            } else if (nextLine == 0x04) { //memorised
+                int length = IndexOf (receiveBuffer, new byte[] { 0x00, 0x7C }) - start;
+                reportData.AddRange (receiveBuffer.GetRange (start, length));
+            } else if (frameType == 0x04) { //memorised
                 // A new report header closes any report still being filled, so its bytes are not
                 // mixed into the next file.
                 if (!string.IsNullOrEmpty (filename) && reportData.Count > 0) {
@@ -65,19 +65,19 @@ namespace Ivy
                 }
                 sendBuffer.AddRange (new byte[] { 0xD8, 0x93, 0x89, 0x03 });
 
-                List<byte> numeBytes = receiveBuffer.GetRange (s + 2, 4);
+                List<byte> numberBytes = receiveBuffer.GetRange (frameStart + 2, 4);
                 // Four little-endian bytes: 0x05 0x00 0x00 0x00 gives 5, so the name ends in
                 // "_XML_0005.p7b". Values over 0x7FFFFFFF become negative.
-                int num = numeBytes[0] + (numeBytes[1] << 8) + (numeBytes[2] << 16) + (numeBytes[3] << 24);
+                int reportNumber = numberBytes[0] + (numberBytes[1] << 8) + (numberBytes[2] << 16) + (numberBytes[3] << 24);
 
-                filename = string.Format ("FM_{0:yyyyMMdd_HHmmss}_XML_{1:0000}.p7b", System.DateTime.Now, num);
+                filename = string.Format ("FM_{0:yyyyMMdd_HHmmss}_XML_{1:0000}.p7b", System.DateTime.Now, reportNumber);
                 receivingZ = true;
-            } else if (nextLine == 0x05) {
+            } else if (frameType == 0x05) {
                 sendBuffer.AddRange (new byte[] { 0x4C, 0xA7, 0xD3, 0x00 });
                 // Saved without the filename check used elsewhere, so it writes even when no
                 // header has set a name.
                 SaveFile ();
-            } else if (nextLine == 0x06) {
+            } else if (frameType == 0x06) {
                 if (!string.IsNullOrEmpty (filename) && reportData.Count > 0) {
                     SaveFile ();
                 }
@@ -85,16 +85,16 @@ namespace Ivy
 
                 // Eight bytes: the first little-endian int goes to the Z slot of the name and the
                 // second to the report slot.
-                List<byte> numzBytes = receiveBuffer.GetRange (s + 2, 8);
-                int numz = numzBytes[0] + (numzBytes[1] << 8) + (numzBytes[2] << 16) + (numzBytes[3] << 24);
-                int num = numzBytes[4] + (numzBytes[5] << 8) + (numzBytes[6] << 16) + (numzBytes[7] << 24);
+                List<byte> numberBytes = receiveBuffer.GetRange (frameStart + 2, 8);
+                int zNumber = numberBytes[0] + (numberBytes[1] << 8) + (numberBytes[2] << 16) + (numberBytes[3] << 24);
+                int reportNumber = numberBytes[4] + (numberBytes[5] << 8) + (numberBytes[6] << 16) + (numberBytes[7] << 24);
 
-                filename = string.Format ("FM_{0:yyyyMMdd_HHmmss}_XML_{1:0000}_{2:0000}.p7b", System.DateTime.Now, numz, num);
+                filename = string.Format ("FM_{0:yyyyMMdd_HHmmss}_XML_{1:0000}_{2:0000}.p7b", System.DateTime.Now, zNumber, reportNumber);
                 receivingZ = false;
-            } else if (nextLine == 0x07) {
+            } else if (frameType == 0x07) {
                 sendBuffer.AddRange (new byte[] { 0x7D, 0x5C, 0xA7, 0xD3, 0x00 });
                 SaveFile ();
-            } else if (nextLine == 0x08) {
+            } else if (frameType == 0x08) {
                 if (!string.IsNullOrEmpty (filename) && reportData.Count > 0) {
                     SaveFile ();
                 }
@@ -111,10 +111,10 @@ namespace Ivy
 
             // Drops exactly one frame, up to and including its terminator, so any bytes after it
             // stay buffered for the next call.
-            receiveBuffer.RemoveRange (0, FiscalPrinterCommand.IndexOf (receiveBuffer, new byte[] { 0x00, 0x7C }) + 2);
+            receiveBuffer.RemoveRange (0, IndexOf (receiveBuffer, new byte[] { 0x00, 0x7C }) + 2);
             // The reply to a report header gets a 2 s argument, where every other reply gets 0.2
             // s.
-            fiscalPrinter.Send (sendBuffer.ToArray (), nextLine == 0x04 ? 2f : 0.2f);
+            fiscalPrinter.Send (sendBuffer.ToArray (), frameType == 0x04 ? 2f : 0.2f);
         }
 
         protected void SaveFile ()
