@@ -203,8 +203,8 @@ namespace Ivy {
 
             foreach (Category c in data.categories)
             { 
-                if (!String.IsNullOrEmpty(c.vat)) c.vatGroup = (VatGroup)GetRecord<VatGroup>(c.vat);
-                if (!String.IsNullOrEmpty(c.unit)) c.measureUnit = (Unit)GetRecord<Unit>(c.unit);
+                if (!String.IsNullOrEmpty(c.vat)) c.vatGroup = GetRecord<VatGroup>(c.vat);
+                if (!String.IsNullOrEmpty(c.unit)) c.measureUnit = GetRecord<Unit>(c.unit);
             }
 
             foreach (Item i in data.items)
@@ -213,11 +213,11 @@ namespace Ivy {
                 {
                     // Items take their VAT group from their category. In region "ro" they also
                     // take the category's unit, and elsewhere they take the item's own unit field.
-                    i.category = (Category)GetRecord<Category>(i.cat);
+                    i.category = GetRecord<Category>(i.cat);
                     i.vatGroup = i.category.vatGroup;
                     if (Cloud.region.Equals("ro")) i.measureUnit = i.category.measureUnit;
                 }
-                if (!Cloud.region.Equals("ro") && !String.IsNullOrEmpty(i.unit)) i.measureUnit = (Unit)GetRecord<Unit>(i.unit);
+                if (!Cloud.region.Equals("ro") && !String.IsNullOrEmpty(i.unit)) i.measureUnit = GetRecord<Unit>(i.unit);
             }
 
             // In region "ro" the first VAT group's name is overwritten with a single space.

@@ -225,7 +225,7 @@ namespace Ivy
         /// </summary>
         public virtual void Load(Action<bool> callback = null)
         {
-            Data loaded = (Data)JSON.Load<Data>("data", true);
+            Data loaded = JSON.Load<Data>("data", true);
             if(loaded != null)
             {
                 data = loaded;

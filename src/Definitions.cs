@@ -541,7 +541,7 @@ namespace Ivy {
         public SaleInfo Clone()
         {
             SaleInfo i = JsonUtility.FromJson<SaleInfo>(JsonUtility.ToJson(this));
-            i.soldItem = (Item)DB.current.GetRecord<Item>(item);
+            i.soldItem = DB.current.GetRecord<Item>(item);
             return i;
         }
     }

@@ -36,7 +36,7 @@ namespace Ivy
         public void OnConfirmButtonClick()
         {
             // Each confirm builds a new texture for the callback; the screen stays open afterward.
-            Texture2D texture2D = new Texture2D((int)this.camTexture.width, (int)this.camTexture.height, TextureFormat.RGB24, false);
+            Texture2D texture2D = new Texture2D(this.camTexture.width, this.camTexture.height, TextureFormat.RGB24, false);
             texture2D.SetPixels(this.camTexture.GetPixels());
             texture2D.Apply();
             if (this.onImageCaptured != null)

@@ -27,7 +27,7 @@ namespace Ivy
 
         protected virtual void Load()
         {
-            data = (Data)JSON.Load<Data>("settings.json");
+            data = JSON.Load<Data>("settings.json");
 
             if (data == null)
             {
