@@ -30,7 +30,6 @@ namespace Ivy {
             if(!string.IsNullOrEmpty(token)) {
                 cloudRequest.token = token;
             }
-            var json = JsonUtility.ToJson(cloudRequest);
             Web.Request request = new Web.Request() {
                 url = url,
                 parameters = new Dictionary<string, string>() {
