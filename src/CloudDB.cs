@@ -25,17 +25,17 @@ namespace Ivy {
                 // file exists.
                 if (!localSuccess || data.version < version)
                 {
-                    DBLoadRequest lr = new DBLoadRequest();
-                    Cloud.Request(lr, delegate(bool success, string result) {
-                        DBLoadResponse lrsp = null;
-                        if (success) lrsp = JsonUtility.FromJson<DBLoadResponse>(result);
+                    DBLoadRequest request = new DBLoadRequest();
+                    Cloud.Request(request, delegate(bool success, string result) {
+                        DBLoadResponse response = null;
+                        if (success) response = JsonUtility.FromJson<DBLoadResponse>(result);
                        
-                        if (lrsp != null && lrsp.success)
+                        if (response != null && response.success)
                         {
                             // The current VAT groups are kept aside so that a cloud payload cannot
                             // replace groups already known on the device.
                             List<VatGroup> oldVats = data.vats;
-                            string dataStr = Archive.Decompress(lrsp.data);
+                            string dataStr = Archive.Decompress(response.data);
                             data = JsonUtility.FromJson<DB.Data>(dataStr);
                             // The VAT groups already on the device win over the cloud copy. They
                             // are replaced only when the device had none.
