@@ -63,8 +63,8 @@ namespace Ivy
             Type thisType = this.GetType();
             MethodInfo theMethod = thisType.GetMethod("GetRecords", new Type[] { typeof (int), typeof(int) });
             MethodInfo generic = theMethod.MakeGenericMethod(recordType);
-            var rcrds = generic.Invoke(this, new object[] { 0, 0 });
-            IList list = rcrds as IList;
+            var records = generic.Invoke(this, new object[] { 0, 0 });
+            IList list = records as IList;
             return list;
         }
         /// <summary>
