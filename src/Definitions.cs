@@ -338,8 +338,8 @@ namespace Ivy {
                 }
                 else
                 {
-                    List<Unit> ms = DB.current.GetRecords<Unit>();
-                    if (ms.Count > 0) clone.measureUnit = ms[0];
+                    List<Unit> units = DB.current.GetRecords<Unit>();
+                    if (units.Count > 0) clone.measureUnit = units[0];
                     else clone.measureUnit = null;
                 }
             }
@@ -351,8 +351,8 @@ namespace Ivy {
                 }
                 else
                 {
-                    List<Unit> ms = DB.current.GetRecords<Unit>();
-                    if (ms.Count > 0) clone.measureUnit = ms[0];
+                    List<Unit> units = DB.current.GetRecords<Unit>();
+                    if (units.Count > 0) clone.measureUnit = units[0];
                     else clone.measureUnit = null;
                 }
             }
@@ -540,9 +540,9 @@ namespace Ivy {
         /// </summary>
         public SaleInfo Clone()
         {
-            SaleInfo i = JsonUtility.FromJson<SaleInfo>(JsonUtility.ToJson(this));
-            i.soldItem = DB.current.GetRecord<Item>(item);
-            return i;
+            SaleInfo clone = JsonUtility.FromJson<SaleInfo>(JsonUtility.ToJson(this));
+            clone.soldItem = DB.current.GetRecord<Item>(item);
+            return clone;
         }
     }
 
