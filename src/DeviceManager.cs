@@ -131,13 +131,13 @@ namespace Ivy
             // The new GUID is only a fallback. It takes effect when the file does not decode to a
             // non-empty "id:..." value, and in that case it is not written back.
             id = GUID.Get();
-            string path = Security.Decrypt( File.ReadAllText(externalPath) );
-            if (path.StartsWith("id:"))
+            string text = Security.Decrypt( File.ReadAllText(externalPath) );
+            if (text.StartsWith("id:"))
             {
-                string[] data = path.Split(':');
-                if (data.Length > 1 && !string.IsNullOrEmpty(data[1]))
+                string[] parts = text.Split(':');
+                if (parts.Length > 1 && !string.IsNullOrEmpty(parts[1]))
                 {
-                    id = data[1];
+                    id = parts[1];
                 }
             }
             Cloud.deviceId = id;
