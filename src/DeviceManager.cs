@@ -3,7 +3,6 @@ using UnityEngine;
 using System.IO;
 using System.Collections.Generic;
 using UniRx;
-using String = System.String;
 using UnityEngine.Networking;
 
 namespace Ivy
@@ -106,8 +105,7 @@ namespace Ivy
 
         public static string GetDeviceId()
         {
-            string id = SystemInfo.deviceUniqueIdentifier;
-            return id;
+            return SystemInfo.deviceUniqueIdentifier;
         }
 
         /// <summary>
