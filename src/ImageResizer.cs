@@ -12,8 +12,8 @@ namespace Ivy
 		public static Texture2D Resize(Texture tex, int width, int height, bool fill = false)
 		{
 			Texture2D result = null;
-			var w = (float)tex.width / (float)tex.height;
-			var c = (float)width / (float)height;
+			var sourceRatio = (float)tex.width / (float)tex.height;
+			var targetRatio = (float)width / (float)height;
 
 			var resizeAdj = new Adjust_Resize(true);
 			var percent = 100f;
@@ -21,18 +21,18 @@ namespace Ivy
 			if (fill)
 			{
 				// Both shapes are landscape or both are portrait. Example: a 200x100 source into
-				// 100x100 gives c=1 < w=2, so the scale is the height ratio, 100%, and a fill
-				// crops the width to 100.
-				if ((w < 1 && c < 1) || (w >= 1 && c >= 1))
+				// 100x100 gives targetRatio=1 < sourceRatio=2, so the scale is the height ratio,
+				// 100%, and a fill crops the width to 100.
+				if ((sourceRatio < 1 && targetRatio < 1) || (sourceRatio >= 1 && targetRatio >= 1))
 				{
-					if (c >= w)
+					if (targetRatio >= sourceRatio)
 						percent = (float)width / (float)tex.width * 100f;
 					else
 						percent = (float)height / (float)tex.height * 100f;
 				}
 				else
 				{
-					if (c < w)
+					if (targetRatio < sourceRatio)
 						percent = (float)height / (float)tex.height * 100f;
 					else
 						percent = (float)width / (float)tex.width * 100f;
@@ -40,16 +40,16 @@ namespace Ivy
 			}
 			else
 			{
-				if ((w < 1 && c < 1) || (w >= 1 && c >= 1))
+				if ((sourceRatio < 1 && targetRatio < 1) || (sourceRatio >= 1 && targetRatio >= 1))
 				{
-					if (c < w)
+					if (targetRatio < sourceRatio)
 						percent = (float)width / (float)tex.width * 100f;
 					else
 						percent = (float)height / (float)tex.height * 100f;
 				}
 				else
 				{
-					if (c < w)
+					if (targetRatio < sourceRatio)
 						percent = (float)width / (float)tex.width * 100f;
 					else
 						percent = (float)height / (float)tex.height * 100f;
@@ -72,22 +72,22 @@ namespace Ivy
 
 				if (result.width > width)
 				{
-					var cropped2 = new Texture2D(width, height, TextureFormat.ARGB32, false);
+					var cropped = new Texture2D(width, height, TextureFormat.ARGB32, false);
 					// The crop is centred: half the surplus is dropped from each side.
 					startX = (int)((result.width - width) * 0.5f);
-					cropped2.SetPixels(0, 0, width, height, result.GetPixels(startX, 0, width, height));
-					cropped2.Apply();
+					cropped.SetPixels(0, 0, width, height, result.GetPixels(startX, 0, width, height));
+					cropped.Apply();
 					Object.Destroy(result);
-					return cropped2;
+					return cropped;
 				}
 				else if (result.height > height)
 				{
-					var cropped2 = new Texture2D(width, height, TextureFormat.ARGB32, false);
+					var cropped = new Texture2D(width, height, TextureFormat.ARGB32, false);
 					startY = (int)((result.height - height) * 0.5f);
-					cropped2.SetPixels(0, 0, width, height, result.GetPixels(0, startY, width, height));
-					cropped2.Apply();
+					cropped.SetPixels(0, 0, width, height, result.GetPixels(0, startY, width, height));
+					cropped.Apply();
 					Object.Destroy(result);
-					return cropped2;
+					return cropped;
 				}
 			}
 
