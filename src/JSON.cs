@@ -8,9 +8,9 @@ namespace Ivy
 	{
 		public static T Load<T>(string filename, bool decrypt = true, string key = null)
 		{
-			var dta = LoadJson(filename, decrypt, key);
-			if (!string.IsNullOrEmpty(dta))
-				return JsonUtility.FromJson<T>(dta);
+			var json = LoadJson(filename, decrypt, key);
+			if (!string.IsNullOrEmpty(json))
+				return JsonUtility.FromJson<T>(json);
 
 			return default(T);
 		}
@@ -68,7 +68,7 @@ namespace Ivy
 			if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
 				Directory.CreateDirectory(dir);
 
-			var dta = JsonUtility.ToJson(data);
+			var text = JsonUtility.ToJson(data);
 
 			if (encrypt)
 			{
@@ -77,10 +77,10 @@ namespace Ivy
 				if (string.IsNullOrEmpty(key) && !string.IsNullOrEmpty(Cloud.account) && !filename.EndsWith("settings.json"))
 					key = GetKey();
 
-				dta = Security.Encrypt(dta, key);
+				text = Security.Encrypt(text, key);
 			}
 
-			File.WriteAllText(path, dta);
+			File.WriteAllText(path, text);
 		}
 
 		public static string GetKey()
