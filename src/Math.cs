@@ -8,17 +8,17 @@ namespace Ivy {
             return System.Math.Round(number, digits, MidpointRounding.AwayFromZero);
         }
         public static int GetInt(string text, int defaultValue = 0) {
-            int num = 0;
-            if(int.TryParse(text, out num)) {
-                return num;
+            int value = 0;
+            if(int.TryParse(text, out value)) {
+                return value;
             }
             return defaultValue;
         }
 
         public static double GetDouble(string text, double defaultValue = 0d) {
-            double num = 0;
-            if(double.TryParse(text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out num)) {
-                return num;
+            double value = 0;
+            if(double.TryParse(text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value)) {
+                return value;
             }
             return defaultValue;
         }
