@@ -15,51 +15,51 @@ namespace Ivy
         /// </summary>
         public static SalesLog Load(System.DateTime dateTime, bool canceled = false)
         {
-            string sPath = Application.persistentDataPath + "/" + Cloud.account + "/logs";
-            if (!Directory.Exists(sPath))
+            string path = Application.persistentDataPath + "/" + Cloud.account + "/logs";
+            if (!Directory.Exists(path))
             {
-                Directory.CreateDirectory(sPath);
+                Directory.CreateDirectory(path);
             }
-            string sPrefix = "sales";
+            string prefix = "sales";
             if (canceled)
             {
-                sPrefix = "csales";
+                prefix = "csales";
             }
-            sPath += "/" + sPrefix + "_" + dateTime.ToString("yyyyMMdd");
-            if (!File.Exists(sPath))
+            path += "/" + prefix + "_" + dateTime.ToString("yyyyMMdd");
+            if (!File.Exists(path))
             {
                 return new SalesLog();
             }
-            return JSON.Load<SalesLog>(sPath);
+            return JSON.Load<SalesLog>(path);
         }
 
         public static void Add(Sale sale)
         {
-            SalesLog Log = Load(sale.dateTime, sale.st == Sale.Status.Canceled);
-            if (Log == null)
+            SalesLog log = Load(sale.dateTime, sale.st == Sale.Status.Canceled);
+            if (log == null)
             {
-                Log = new SalesLog();
+                log = new SalesLog();
             }
             // Removes only the last entry with the same docNo, so re-recording a sale replaces it
             // instead of duplicating it; a sale without a docNo is always added.
-            for (var i = Log.items.Count - 1; i >= 0; i--)
+            for (var i = log.items.Count - 1; i >= 0; i--)
             {
-                if (!string.IsNullOrEmpty(sale.docNo) && Log.items[i].docNo.Equals(sale.docNo))
+                if (!string.IsNullOrEmpty(sale.docNo) && log.items[i].docNo.Equals(sale.docNo))
                 {
-                    Log.items.RemoveAt(i);
+                    log.items.RemoveAt(i);
                     break;
                 }
             }
-            Log.items.Add(sale);
-            string sPrefix = "sales";
+            log.items.Add(sale);
+            string prefix = "sales";
             if (sale.st == Sale.Status.Canceled)
             {
-                sPrefix = "csales";
+                prefix = "csales";
             }
             // Must match the path Load builds, so that the file read and the file written are the
             // same day file.
-            var path = Application.persistentDataPath + "/" + Cloud.account + "/logs/" + sPrefix + "_" + sale.dateTime.ToString("yyyyMMdd");
-            JSON.Save(path, Log);
+            var path = Application.persistentDataPath + "/" + Cloud.account + "/logs/" + prefix + "_" + sale.dateTime.ToString("yyyyMMdd");
+            JSON.Save(path, log);
             // Marks this day file as not yet synced so the next upload includes it.
             SyncLogs.Meta.SetSync(path, false);
         }
