@@ -293,11 +293,11 @@ namespace Ivy {
 
         private void InitSingletons() {
             var singletons = new System.Collections.Generic.Dictionary<Type, object>();
-            foreach (Type mytype in Assembly.GetExecutingAssembly().GetTypes()) {
-                if (mytype.GetCustomAttributes(typeof(SingletonAttribute), true).Length > 0) {
-                    var objs = Resources.FindObjectsOfTypeAll(mytype);
-                    if(objs.Length > 0) {
-                        singletons.Add(mytype, objs[0]);
+            foreach (Type type in Assembly.GetExecutingAssembly().GetTypes()) {
+                if (type.GetCustomAttributes(typeof(SingletonAttribute), true).Length > 0) {
+                    var objects = Resources.FindObjectsOfTypeAll(type);
+                    if(objects.Length > 0) {
+                        singletons.Add(type, objects[0]);
                     }
                 }
             }
@@ -353,9 +353,9 @@ namespace Ivy {
                     images.Add(item.img);
                 }
             }
-            foreach (var ctg in DB.current.data.categories) {
-                if (!string.IsNullOrEmpty(ctg.img)) {
-                    images.Add(ctg.img);
+            foreach (var category in DB.current.data.categories) {
+                if (!string.IsNullOrEmpty(category.img)) {
+                    images.Add(category.img);
                 }
             }
 
