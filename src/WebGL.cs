@@ -107,14 +107,14 @@ namespace Ivy
 
 			if(transferInfo.size == 0) return;
 
-			byte[] _buffer;
+			byte[] chunkData;
 			// Copies min(size, buffer length): size 300,000 copies 300,000 bytes; anything above
 			// 1,048,576 is capped.
-			if(transferInfo.size < buffer.Length) _buffer = new byte[transferInfo.size];
-			else _buffer = new byte[buffer.Length];
+			if(transferInfo.size < buffer.Length) chunkData = new byte[transferInfo.size];
+			else chunkData = new byte[buffer.Length];
 
-			Array.Copy(buffer, _buffer, _buffer.Length);
-			data.AddRange(_buffer);
+			Array.Copy(buffer, chunkData, chunkData.Length);
+			data.AddRange(chunkData);
 			Resources.UnloadUnusedAssets();
 
 			// Chunks numbered below max ask for more; with max 3, chunks 0 to 2 continue.
