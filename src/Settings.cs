@@ -68,11 +68,11 @@ namespace Ivy
         /// </summary>
         protected Option GetOption(string key)
         {
-            foreach (Option i in data.options)
+            foreach (Option option in data.options)
             {
-                if (i.key.Equals(key))
+                if (option.key.Equals(key))
                 {
-                    return i;
+                    return option;
                 }
             }
             return null;
