@@ -283,11 +283,11 @@ namespace Ivy
 			{
 				// Links are resolved from the stored ids so the printer sync gets the current VAT
 				// group and unit objects.
-				category.vatGroup = DB.current.GetRecord<VatGroup>(category.vat) as VatGroup;
+				category.vatGroup = DB.current.GetRecord<VatGroup>(category.vat);
 			}
 			if (!string.IsNullOrEmpty(category.unit))
 			{
-				category.measureUnit = DB.current.GetRecord<Unit>(category.unit) as Unit;
+				category.measureUnit = DB.current.GetRecord<Unit>(category.unit);
 			}
 
 			fiscalPrinterSync.SyncCategory(category, (index, syncedCategory, success) => {
@@ -369,18 +369,18 @@ namespace Ivy
 					var unitGroups = DB.current.GetRecords<Unit>();
 					// Without a chosen unit, the first unit record is used. This needs at least
 					// one unit record to exist.
-					category.unit = ((Unit)(unitGroups[0])).id;
+					category.unit = unitGroups[0].id;
 				}
 				if (category.measureUnit == null)
 				{
-					category.measureUnit = (Unit)DB.current.GetRecord<Unit>(category.unit);
+					category.measureUnit = DB.current.GetRecord<Unit>(category.unit);
 				}
 				if (string.IsNullOrEmpty(category.vat))
 				{
 					var vatGroups = DB.current.GetRecords<VatGroup>();
 					// Same default rule for VAT: the first VAT group is used when none is picked.
-					category.vat = ((VatGroup)(vatGroups[0])).id;
-					category.vatGroup = (VatGroup)vatGroups[0];
+					category.vat = vatGroups[0].id;
+					category.vatGroup = vatGroups[0];
 				}
 
 				Veil.ShowMessage("Saving...");
