@@ -65,7 +65,7 @@ namespace Ivy
             }
             else
             {
-                rectTransform.sizeDelta = new Vector2(rectTransform.sizeDelta.x, (float)rowHeight);
+                rectTransform.sizeDelta = new Vector2(rectTransform.sizeDelta.x, rowHeight);
             }
             
         }
