@@ -565,7 +565,7 @@ namespace Ivy
             RectTransform rt = salesList.scrollRect.content.GetComponent<RectTransform>();
 
             float rowHeight = rt.transform.GetChild(0).GetComponent<RectTransform>().rect.height;
-            float spacing = (salesList.scrollRect.content.GetComponent<VerticalLayoutGroup>() as HorizontalOrVerticalLayoutGroup).spacing;
+            float spacing = salesList.scrollRect.content.GetComponent<VerticalLayoutGroup>().spacing;
             rt.anchoredPosition = new Vector2(0, selectedRowIndex * (rowHeight + spacing));
         }
 
