@@ -1,4 +1,3 @@
-using System;
 using UnityEngine;
 
 namespace Ivy
@@ -8,14 +7,14 @@ namespace Ivy
         public void OnAction()
         {
             // 0f passes no auto-hide time; the app quits only on Yes.
-            Veil.ShowMessage("Do you really want to exit?", 0f, Veil.MessageBoxButtons.YesNo, (Action<bool>)((bool confirm) =>
+            Veil.ShowMessage("Do you really want to exit?", 0f, Veil.MessageBoxButtons.YesNo, (bool confirm) =>
             {
                 if (confirm)
                 {
                     Application.Quit();
                 }
 
-            }));
+            });
         }
 
     }
