@@ -80,13 +80,13 @@ namespace Ivy
             texts[0].text = Dictionary.Translate("Operator") + ": <pos=300>" + Cloud.op.name + "</pos>\n" +
                 Dictionary.Translate("Role") + ": <pos=300>" + Dictionary.Translate(Cloud.op.role.ToString()).ToLower() + "</pos>";
             
-            Info e = fiscalPrinterScreen.GetInfo(true);
-            titles[1].text = e.title;
-            texts[1].text = e.text;
+            Info printerInfo = fiscalPrinterScreen.GetInfo(true);
+            titles[1].text = printerInfo.title;
+            texts[1].text = printerInfo.text;
             
-            Info l = libraryScreen.GetInfo();
-            titles[2].text = l.title;
-            texts[2].text = l.text;
+            Info libraryInfo = libraryScreen.GetInfo();
+            titles[2].text = libraryInfo.title;
+            texts[2].text = libraryInfo.text;
 
             Info subs = subscriptionScreen.GetInfo();
             titles[3].text = subs.title;
