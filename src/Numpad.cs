@@ -15,7 +15,7 @@ namespace Ivy
 		[Singleton]
 		public RegisterScreen registerScreen;
 		public enum Labels { priceLabel, discountLabel, qtyLabel };
-		private Labels labels = Labels.qtyLabel;
+		private Labels selectedLabel = Labels.qtyLabel;
 
 		public string[] buttonLables;
 
@@ -49,14 +49,14 @@ namespace Ivy
 
         protected void Resize()
         {
-            var prefab = GetComponent<GridLayoutGroup>();
+            var grid = GetComponent<GridLayoutGroup>();
             var rt = GetComponent<RectTransform>();
             // Cells scale with the panel height: a 800-high panel gives 160x100 cells.
-            prefab.cellSize = new Vector3(rt.rect.height / 5f, rt.rect.height / 8);
+            grid.cellSize = new Vector3(rt.rect.height / 5f, rt.rect.height / 8);
 
             // Spacing is a twelfth of the cell size, so 160x100 cells get about 13.3x8.3 spacing.
-            prefab.spacing = prefab.cellSize / 12f;
-            prefab.padding = new RectOffset(0, 0, 160, 0);
+            grid.spacing = grid.cellSize / 12f;
+            grid.padding = new RectOffset(0, 0, 160, 0);
         }
 
 		public void Show(SaleInfo saleInfo)
@@ -100,7 +100,7 @@ namespace Ivy
 			}
 
 			labelsArray[labelIndex].GetComponentInChildren<UnityEngine.UI.ProceduralImage.ProceduralImage>().color = selectedColor;
-			labels = (Labels)labelIndex;
+			selectedLabel = (Labels)labelIndex;
 
 			// Clearing the field makes the next digit start a fresh value instead of appending to
 			// the old one.
@@ -111,12 +111,12 @@ namespace Ivy
 		{
 			numpadText.text = "";
 
-            if(labels == Labels.priceLabel)
+            if(selectedLabel == Labels.priceLabel)
             {
 				numpadText.text = saleInfo.Price.ToString("0.00");
 			}
 
-			else if (labels == Labels.discountLabel)
+			else if (selectedLabel == Labels.discountLabel)
 			{
                 // With a zero base price a percent has no meaning, so zero is shown.
                 if (saleInfo.soldItem.PriceWithVat == 0)
@@ -127,7 +127,7 @@ namespace Ivy
 				numpadText.text = saleInfo.discPerc.ToString("0.00");
 			}
 
-			else if (labels == Labels.qtyLabel)
+			else if (selectedLabel == Labels.qtyLabel)
 			{
 				numpadText.text = saleInfo.qty.ToString();
 			}
@@ -139,7 +139,7 @@ namespace Ivy
             if (numpadText.text.Length <= 0)
                 return;
 
-			if(labels == Labels.priceLabel)
+			if(selectedLabel == Labels.priceLabel)
 			{                
 				// Price is stored as a discount off the VAT price: a 10.00 item entered at 7.50
 				// gives disc 2.50 and discPerc 25.
@@ -150,7 +150,7 @@ namespace Ivy
                 else
                     saleInfo.disc = 0;
             }
-			else if (labels == Labels.discountLabel)
+			else if (selectedLabel == Labels.discountLabel)
 			{
 				saleInfo.discPerc = Math.GetDouble(numpadText.text, 0d);
                 // The percent is capped below 100, and the field is rewritten so the display
@@ -164,7 +164,7 @@ namespace Ivy
 				saleInfo.disc = saleInfo.originalDisc = saleInfo.discPerc / 100 * saleInfo.soldItem.PriceWithVat;
 				saleInfo.disc = Math.Round(saleInfo.disc, 2);
 			}
-			else if (labels == Labels.qtyLabel)
+			else if (selectedLabel == Labels.qtyLabel)
 			{
 				var qty = Math.GetDouble(numpadText.text, 0d);
 				// Items counted in whole units are rounded to integers; others keep three
@@ -233,7 +233,7 @@ namespace Ivy
 
 					// Quantity accepts three decimals and price or discount two, matching the
 					// rounding in RefreshSaleInfo.
-					if((labels == Labels.qtyLabel && decimals < 3) || (labels != Labels.qtyLabel && decimals < 2))
+					if((selectedLabel == Labels.qtyLabel && decimals < 3) || (selectedLabel != Labels.qtyLabel && decimals < 2))
 					{
 						numpadText.text += textField.text;
 					}
