@@ -181,23 +181,23 @@ namespace Ivy
 		}
 		public List<Item> SortItems(IList records)
 		{
-			IEnumerable<Item> enumerableCats = records.Cast<Item>();
+			IEnumerable<Item> enumerableItems = records.Cast<Item>();
 			switch (this.sortType)
 			{
 				case SortButton.SortType.AddedAsc:
-					enumerableCats = enumerableCats.OrderBy(f => f.addTime).ToList();
+					enumerableItems = enumerableItems.OrderBy(f => f.addTime).ToList();
 					break;
 				case SortButton.SortType.AddedDesc:
-					enumerableCats = enumerableCats.OrderBy(f => f.addTime).Reverse().ToList();
+					enumerableItems = enumerableItems.OrderBy(f => f.addTime).Reverse().ToList();
 					break;
 				case SortButton.SortType.NameAsc:
-					enumerableCats = enumerableCats.OrderBy(f => f.name).ToList();
+					enumerableItems = enumerableItems.OrderBy(f => f.name).ToList();
 					break;
 				case SortButton.SortType.NameDesc:
-					enumerableCats = enumerableCats.OrderBy(f => f.name).Reverse().ToList();
+					enumerableItems = enumerableItems.OrderBy(f => f.name).Reverse().ToList();
 					break;
 			}
-			return enumerableCats.ToList();
+			return enumerableItems.ToList();
 		}
 		public void Reset()
 		{
