@@ -72,7 +72,7 @@ namespace Ivy
         /// </summary>
         public SaleInfo AddSaleInfo(Item item, bool showInUI = true)
         {
-            SaleInfo soldItem = null;
+            SaleInfo saleInfo = null;
 
             //if this item is T
             if (item.measureUnit != null && item.measureUnit.inT)
@@ -83,36 +83,36 @@ namespace Ivy
                     // must stay in the same order as currentSale.data.
                     if (currentSale.data[i].item.Equals(item.id))
                     {
-                        soldItem = currentSale.data[i];
-                        soldItem.qty++;
+                        saleInfo = currentSale.data[i];
+                        saleInfo.qty++;
                         if (showInUI)
                         {
                             SaleRow row = salesList.GetRow(i).GetComponent<SaleRow>();
                             row.Refresh();
                             AnimateRow(row);
                         }
-                        return soldItem;
+                        return saleInfo;
                     }
                 }
             }
-            soldItem = new SaleInfo();
-            soldItem.item = item.id;
-            soldItem.itemPid = item.pid;
-            soldItem.itemN = item.name;
-            soldItem.soldItem = item;
-            soldItem.bprice = item.BasePrice;
+            saleInfo = new SaleInfo();
+            saleInfo.item = item.id;
+            saleInfo.itemPid = item.pid;
+            saleInfo.itemN = item.name;
+            saleInfo.soldItem = item;
+            saleInfo.bprice = item.BasePrice;
 
-            soldItem.disc = soldItem.originalDisc = item.DiscountAmount;
+            saleInfo.disc = saleInfo.originalDisc = item.DiscountAmount;
             // Items not counted in whole units start at zero so the row opens its editor for the
             // amount.
-            soldItem.qty = item.measureUnit.inT ? 1 : 0;
-            soldItem.vat = item.vatGroup != null ? item.vatGroup.vat : 0;
-            currentSale.data.Add(soldItem);
+            saleInfo.qty = item.measureUnit.inT ? 1 : 0;
+            saleInfo.vat = item.vatGroup != null ? item.vatGroup.vat : 0;
+            currentSale.data.Add(saleInfo);
             if (showInUI)
             {
-                AddSaleRow(soldItem);
+                AddSaleRow(saleInfo);
             }
-            return soldItem;
+            return saleInfo;
         }
 
         private void AnimateRow(SaleRow saleRow)
