@@ -122,9 +122,9 @@ namespace Ivy
         protected void SetFilter()
         {
             rows.Clear();
-            foreach (var operatorLog in operatorLog.items)
+            foreach (var logInfo in operatorLog.items)
             {
-                var row = GetRow(operatorLog);
+                var row = GetRow(logInfo);
                 if (row != null)
                     rows.Add(row);
             }
@@ -165,15 +165,15 @@ namespace Ivy
                 labelItem.text = "";
         }
 
-        protected OperatorStatsRow GetRow(OperatorLogInfo operatorLog)
+        protected OperatorStatsRow GetRow(OperatorLogInfo logInfo)
         {
             var row = new OperatorStatsRow()
             {
-                id = operatorLog.id,
-                date = TimeHelper.GetDateTime(operatorLog.time),
-                name = operatorLog.name == null ? "" : operatorLog.name,
-                action = operatorLog.act.ToString(),
-                data = operatorLog.data,
+                id = logInfo.id,
+                date = TimeHelper.GetDateTime(logInfo.time),
+                name = logInfo.name == null ? "" : logInfo.name,
+                action = logInfo.act.ToString(),
+                data = logInfo.data,
             };
 
             // With neither filter set every entry becomes a row; the workplace filter was already
@@ -183,13 +183,13 @@ namespace Ivy
 
             if (filterOperator != null)
             {
-                if (!operatorLog.id.Equals(filterOperator.id))
+                if (!logInfo.id.Equals(filterOperator.id))
                     return null;
             }
 
             if (filterAction != null)
             {
-                if (operatorLog.act != filterAction)
+                if (logInfo.act != filterAction)
                     return null;
             }
 
@@ -291,11 +291,11 @@ namespace Ivy
                 {
                     // The split is limited to two parts so a "$$$" inside the new operator's JSON
                     // stays in the second part.
-                    string[] dataAux = dataStr.Split(new string[] { "$$$" }, 2, StringSplitOptions.RemoveEmptyEntries);
-                    if (dataAux.Length == 2)
+                    string[] parts = dataStr.Split(new string[] { "$$$" }, 2, StringSplitOptions.RemoveEmptyEntries);
+                    if (parts.Length == 2)
                     {
-                        Operator operatorOld = JsonUtility.FromJson<Operator>(dataAux[0]);
-                        Operator operatorNew = JsonUtility.FromJson<Operator>(dataAux[1]);
+                        Operator operatorOld = JsonUtility.FromJson<Operator>(parts[0]);
+                        Operator operatorNew = JsonUtility.FromJson<Operator>(parts[1]);
 
                         StringBuilder sb = new StringBuilder();
                         // TextMesh Pro <pos> tag: values start at a fixed horizontal offset, so
