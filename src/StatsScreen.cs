@@ -358,9 +358,9 @@ namespace Ivy
                             itemRows.Add(saleItem.item, new StatsItemRow { id = saleItem.item, name = DB.current.GetRecord<Item>(saleItem.item)?.name ?? saleItem.itemN, quantity = 0, amount = 0 });
                         }
 
-                        StatsItemRow row2 = itemRows[saleItem.item];
-                        row2.quantity += saleItem.qty;
-                        row2.amount += saleItem.qty * saleItem.price;
+                        StatsItemRow itemRow = itemRows[saleItem.item];
+                        itemRow.quantity += saleItem.qty;
+                        itemRow.amount += saleItem.qty * saleItem.price;
                     }
 
                     return null;
@@ -734,10 +734,10 @@ namespace Ivy
             // The document number is copied before the command is sent because the callback may
             // run after currentSale has changed.
             var stringDocNo = currentSale.docNo.Clone() as string;
-            var s = currentSale.docNo.Split('-');
+            var parts = currentSale.docNo.Split('-');
             fiscal.printer.ClearQueue();
             // The number after the last '-' is the printer's document number.
-            int docNo = Ivy.Math.GetInt(s[s.Length - 1]);
+            int docNo = Ivy.Math.GetInt(parts[parts.Length - 1]);
             KlenReportCommand klenCmd = new KlenReportCommand(fiscal.printer, docNo);
             klenCmd.Finished += (FiscalPrinterCommand cmd) =>
             {
