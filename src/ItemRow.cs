@@ -390,19 +390,19 @@ namespace Ivy
 		{
 			// The lowest free pid from 101 up. Pids 101,102,104 give 103; no items give 101; pids
 			// 101..103 give 104.
-			int[] intArray = new int[DB.current.data.items.Count];
+			int[] pids = new int[DB.current.data.items.Count];
 			for (int i = 0; i < DB.current.data.items.Count; i++)
 			{
-				intArray[i] = DB.current.data.items[i].pid;
+				pids[i] = DB.current.data.items[i].pid;
 			}
-			System.Array.Sort(intArray);
+			System.Array.Sort(pids);
 
 			int id = 101;
-			for (int i = 0; i < intArray.Length; i++)
+			for (int i = 0; i < pids.Length; i++)
 			{
 				// Sorted, so a pid equal to id takes it; pids below 101 and repeated ones are passed
 				// over.
-				if (intArray[i] == id)
+				if (pids[i] == id)
 				{
 					id++;
 				}
