@@ -320,9 +320,9 @@ namespace Ivy
 
             saleStatusDropdown.ClearOptions();
             options = new List<string>();
-            foreach (var a in Enum.GetNames(typeof(Sale.Status)))
+            foreach (var status in Enum.GetNames(typeof(Sale.Status)))
             {
-                options.Add(Dictionary.Translate(a));
+                options.Add(Dictionary.Translate(status));
             }
             saleStatusDropdown.AddOptions(options);
 
