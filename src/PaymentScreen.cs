@@ -156,7 +156,7 @@ namespace Ivy
             }
 			// Priority 0 overwrites every item discount with the sale percentage. A zero sale
 			// discount leaves the restored item discounts untouched.
-			if ((int)priority == 0)
+			if (priority == SettingsScreen.DiscountPriority.Sale)
 			{
 				if (discount != 0)
 				{
@@ -535,7 +535,7 @@ namespace Ivy
 			}
 			(DB.current as CloudDB).Save(currentClient, (bool saved) =>
 			{
-				if ((callback != null))
+				if (callback != null)
 				{
 					callback(saved);
 				}
@@ -616,7 +616,7 @@ namespace Ivy
 				Veil.ShowMessage("Not connected to fiscal printer!", 3);
 				return false;
 			}
-			Veil.ShowMessage("Printing receipt...", 0, Veil.MessageBoxButtons.OK, (bool conifrm) =>
+			Veil.ShowMessage("Printing receipt...", 0, Veil.MessageBoxButtons.OK, (bool confirm) =>
 			{
 				Veil.Hide(0);
 			});
