@@ -128,7 +128,7 @@ namespace Ivy
 				return;
 			}
 
-			DirectoryInfo dir = new DirectoryInfo(@galleryPath);
+			DirectoryInfo dir = new DirectoryInfo(galleryPath);
 			FileInfo[] info = dir.GetFiles("*.*");
 
 			// An empty folder returns early and leaves the previous file list and rows unchanged.
