@@ -72,11 +72,11 @@ namespace Ivy
             /// </summary>
             public Line(string name, Color color, double[] values)
             {
-                var ob = UnityEngine.Object.Instantiate(Graph.lineRenderer.gameObject, Vector3.zero, Quaternion.identity);
-                ob.transform.name = name;
-                ob.transform.SetParent(Graph.lineRenderer.transform.parent, false);
-                ob.SetActive(true);
-                this.lineRenderer = ob.transform.GetComponent<LineRenderer>();
+                var lineObject = UnityEngine.Object.Instantiate(Graph.lineRenderer.gameObject, Vector3.zero, Quaternion.identity);
+                lineObject.transform.name = name;
+                lineObject.transform.SetParent(Graph.lineRenderer.transform.parent, false);
+                lineObject.SetActive(true);
+                this.lineRenderer = lineObject.transform.GetComponent<LineRenderer>();
                 this.color = color;
                 SetColor(color);
                 Init(values);
