@@ -45,26 +45,26 @@ namespace Ivy
 		/// </summary>
 		protected override void SortList()
 		{
-			IEnumerable<Category> _records = records.Cast<Category>();
+			IEnumerable<Category> categoryList = records.Cast<Category>();
 
 			switch (sortType)
 			{
 				case SortButton.SortType.AddedAsc:
-					records = _records.OrderBy(f => f.addTime).ToList<DBRecord>();
+					records = categoryList.OrderBy(f => f.addTime).ToList<DBRecord>();
 					break;
 
 				case SortButton.SortType.AddedDesc:
 					// Descending order is the ascending order reversed. So records with equal keys
 					// also come out in reverse order.
-					records = _records.OrderBy(f => f.addTime).Reverse().ToList<DBRecord>();
+					records = categoryList.OrderBy(f => f.addTime).Reverse().ToList<DBRecord>();
 					break;
 
 				case SortButton.SortType.NameAsc:
-					records = _records.OrderBy(f => f.name).ToList<DBRecord>();
+					records = categoryList.OrderBy(f => f.name).ToList<DBRecord>();
 					break;
 
 				case SortButton.SortType.NameDesc:
-					records = _records.OrderBy(f => f.name).Reverse().ToList<DBRecord>();
+					records = categoryList.OrderBy(f => f.name).Reverse().ToList<DBRecord>();
 					break;
 			}
 		}
