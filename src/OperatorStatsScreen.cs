@@ -91,9 +91,9 @@ namespace Ivy
         protected void ProcessLog(Action<OperatorLog> callback)
         {
             // With no workplace filter, this device's logs are read.
-            var pid = filterDevice == null ? Cloud.deviceId : filterDevice.id;
+            var deviceId = filterDevice == null ? Cloud.deviceId : filterDevice.id;
 
-            syncLogs.Get(dateTime, pid, (success, operatorLog) =>
+            syncLogs.Get(dateTime, deviceId, (success, operatorLog) =>
             {
                 // A failed fetch passes whatever log comes back; OnLogProcessed skips null, so a
                 // missing day is left out.
