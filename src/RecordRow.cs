@@ -206,10 +206,10 @@ namespace Ivy
             bool addEmptyRecord = false
             )
         {
-            List<string> records = new List<string>();
+            List<string> options = new List<string>();
             if(addEmptyRecord)
             {
-                records.Add("");
+                options.Add("");
             }
 
             System.Collections.IList list = DB.current.GetRecordsList(recordType);
@@ -233,7 +233,7 @@ namespace Ivy
                     j++;
                 }
 
-                records.Add(string.Format(displayFormat, fieldValues));
+                options.Add(string.Format(displayFormat, fieldValues));
 
                 // If no record matches id, the first option is selected.
                 if((record as DBRecord).id.Equals(id))
@@ -244,7 +244,7 @@ namespace Ivy
             }
             
             dropdown.ClearOptions();
-            dropdown.AddOptions(records);
+            dropdown.AddOptions(options);
 
             if(addEmptyRecord && (string.IsNullOrEmpty(id)))
             {
