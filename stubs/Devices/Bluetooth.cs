@@ -62,12 +62,18 @@ namespace Devices
             // again when the folder changes, until a test changes the list itself.
             if (printers == null || (defaultFolder != null && (defaultFolder != Application.persistentDataPath || defaultCountry != DefaultCountry)))
             {
-                printers?.ForEach(p => p.Forget());
-                printers = new List<DaisyPrinter> { new DaisyPrinter(country: DefaultCountry) };
-                defaultFolder = Application.persistentDataPath;
-                defaultCountry = DefaultCountry;
+                MakeDefault();
             }
             return printers;
+        }
+
+        // One new default printer of the data folder and country, the old ones forgotten.
+        private static void MakeDefault()
+        {
+            printers?.ForEach(p => p.Forget());
+            printers = new List<DaisyPrinter> { new DaisyPrinter(country: DefaultCountry) };
+            defaultFolder = Application.persistentDataPath;
+            defaultCountry = DefaultCountry;
         }
 
         /// <summary>The first printer in range (the default one unless a test changed the list), or null.</summary>
@@ -125,10 +131,7 @@ namespace Devices
         {
             lock (gate)
             {
-                printers?.ForEach(p => p.Forget());
-                printers = new List<DaisyPrinter> { new DaisyPrinter(country: DefaultCountry) };
-                defaultFolder = Application.persistentDataPath;
-                defaultCountry = DefaultCountry;
+                MakeDefault();
                 return printers[0];
             }
         }
